@@ -1,0 +1,10 @@
+namespace Cobalt.Audio
+{
+	public enum AudioClipFormat
+	{
+		Pcm,
+		Adpcm,
+		Xwma,
+		Speex
+	}
+}

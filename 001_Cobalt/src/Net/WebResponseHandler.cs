@@ -1,0 +1,6 @@
+using System.Net;
+
+namespace Cobalt.Net
+{
+	public delegate object WebResponseHandler(WebRequest sender, WebResponse response);
+}

@@ -1,0 +1,10 @@
+namespace Cobalt.Render
+{
+	public enum BlendMode
+	{
+		PremultipliedAlpha,
+		Alpha,
+		Additive,
+		Solid,
+	}
+}

@@ -1,0 +1,12 @@
+using Cobalt.Base;
+
+namespace Cobalt.UI
+{
+	public enum AnimationLoopingMode
+	{
+		None,
+		Repeat,
+		PingPong,
+		Hold
+	}
+}

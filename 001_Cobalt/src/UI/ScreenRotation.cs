@@ -1,0 +1,8 @@
+namespace Cobalt.UI
+{
+	public enum ScreenRotation
+	{
+		None,
+		Rotate90
+	}
+}

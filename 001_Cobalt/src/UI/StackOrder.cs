@@ -1,0 +1,9 @@
+namespace Cobalt.UI
+{
+	public enum StackOrder
+	{
+		Any,
+		TopDown,
+		BottomUp
+	}
+}
