@@ -171,7 +171,7 @@ namespace Cobalt.Data {
          if (IsLoading)
              throw new System.InvalidOperationException("Already loading another pack.");
 
-         this.packData = readStream ?? packData;
+         this.packData = readStream = new AsyncReadStream(packData);
          this.targetPack = pack ?? new Pack();
          this.packHash = new Sha1Hash();
          this.stage = LoadStage.ParseHeaders;

@@ -89,7 +89,7 @@ namespace Cobalt.Data
 			var compression = (CompressionCodec)BitConverter.ToInt32(buf, 28);
 			int numFilesSpecial = BitConverter.ToInt32(buf, 32);
 			int numFilesRegular = BitConverter.ToInt32(buf, 36);
-			long uncompSize = BitConverter.ToInt64(buf, 48);
+			long compSize = BitConverter.ToInt64(buf, 48);
 
 			Stream decoder;
 			switch (compression)
@@ -107,7 +107,7 @@ namespace Cobalt.Data
 				case CompressionCodec.Lzma:
 					throw new NotSupportedException();
 				case CompressionCodec.Lz4:
-					decoder = new Lz4DecoderStream(patchStream, uncompSize);
+					decoder = new Lz4DecoderStream(patchStream, compSize);
 					break;
 
 				default:

@@ -413,10 +413,9 @@ namespace Cobalt.Data
 			for (Int32 i = 0; i < values.Length; ++i)
 			{
 				values[i].NameIndex = loader.Load(values[i].NameIndex);
-				if (values[i].PropertyType == PropertyType.String)
+				// The empty string sentinel is not an offset; it passes through unchanged.
+				if (values[i].PropertyType == PropertyType.String && values[i].Data != PropertySets.EmptyStringData)
 				{
-					// The empty string sentinel is treated as an offset here rather than passed
-					// through; only the name sentinel is checked.
 					values[i].Data = (uint)loader.Load((Int32)values[i].Data);
 				}
 			}

@@ -136,7 +136,7 @@ namespace Cobalt.Data
 		PackRec loadChain;
 		PackRec unloadChain;
 		readonly object loadChainLock = new object();
-		readonly Thread mainThread = Thread.CurrentThread;
+		readonly System.Threading.Thread mainThread = System.Threading.Thread.CurrentThread;
 
 		TimeSpan maxTickTime = TimeSpan.FromMilliseconds(1);
 		Int32 tickComplexity = 1;
@@ -593,13 +593,13 @@ namespace Cobalt.Data
 
 			// Other threads only poll; all loading work happens on the thread that built the
 			// manager.
-			if (Thread.CurrentThread != mainThread)
+			if (System.Threading.Thread.CurrentThread != mainThread)
 			{
 				// Not on the main thread.
 				// Block until it's loaded (or cancelled)
 				for (;;)
 				{
-					Thread.Sleep(16);
+					System.Threading.Thread.Sleep(16);
 					lock (pack)
 					{
 						if (pack.State == PackState.Loaded)

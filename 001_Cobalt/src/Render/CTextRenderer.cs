@@ -1,13 +1,5 @@
 namespace Cobalt.Render
 {
-	public enum TextPlacement
-	{
-		Near,
-		Center,
-		Far,
-		Justified
-	}
-
 	public enum WrapMode
 	{
 		Clamp,

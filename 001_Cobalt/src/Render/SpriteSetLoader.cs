@@ -1,5 +1,6 @@
 using System;
 using Cobalt.Data;
+using Index = Cobalt.Data.Index;
 
 namespace Cobalt.Render
 {

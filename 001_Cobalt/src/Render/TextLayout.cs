@@ -158,6 +158,11 @@ namespace Cobalt.Render
 		/// </summary>
 		public enum GlyphType {
 			/// <summary>
+			/// Nothing to draw. It is zero, so a default glyph reads as Null.
+			/// </summary>
+			Null,
+
+			/// <summary>
 			/// Represents a white-space character.
 			/// </summary>
 			Space,

@@ -1,4 +1,6 @@
 using Cobalt.Base;
+using Cobalt.Data;
+using Cobalt.Render;
 using Henchmen.Lua;
 
 namespace Cobalt.UI {

@@ -354,17 +354,17 @@ namespace Cobalt.UI
 				{ ScriptHelpers.Name_TranslateCoord, (Callable) new UserCallback(Script_TranslateCoord) },
 
 				// constants
-				{ ScriptHelpers.Name_Blend, (int) BlendMode.Blend },
+				{ ScriptHelpers.Name_Blend, (int) BlendMode.Alpha },
 				{ ScriptHelpers.Name_AlphaBlend, (int) BlendMode.PremultipliedAlpha },
 				{ ScriptHelpers.Name_Solid, (int) BlendMode.Solid },
-				{ ScriptHelpers.Name_Near, (int) Alignment.Near },
-				{ ScriptHelpers.Name_Center, (int) Alignment.Center },
-				{ ScriptHelpers.Name_Far, (int) Alignment.Far },
-				{ ScriptHelpers.Name_Justified, (int) Alignment.Justified },
-				{ ScriptHelpers.Name_None, (int) PlaybackMode.None },
-				{ ScriptHelpers.Name_Repeat, (int) PlaybackMode.Repeat },
-				{ ScriptHelpers.Name_Hold, (int) PlaybackMode.Hold },
-				{ ScriptHelpers.Name_PingPong, (int) PlaybackMode.PingPong },
+				{ ScriptHelpers.Name_Near, (int) TextAlignment.Near },
+				{ ScriptHelpers.Name_Center, (int) TextAlignment.Center },
+				{ ScriptHelpers.Name_Far, (int) TextAlignment.Far },
+				{ ScriptHelpers.Name_Justified, (int) TextAlignment.Justified },
+				{ ScriptHelpers.Name_None, (int) AnimationLoopingMode.None },
+				{ ScriptHelpers.Name_Repeat, (int) AnimationLoopingMode.Repeat },
+				{ ScriptHelpers.Name_Hold, (int) AnimationLoopingMode.Hold },
+				{ ScriptHelpers.Name_PingPong, (int) AnimationLoopingMode.PingPong },
 				{ ScriptHelpers.Name_ScreenWidth, this.screenSize.Width },
 				{ ScriptHelpers.Name_ScreenHeight, this.screenSize.Height },
 
@@ -993,7 +993,7 @@ namespace Cobalt.UI
 
 			public Rgba MulTint(Rgba cl, BlendMode mode)
 			{
-				if (mode == BlendMode.Blend)
+				if (mode == BlendMode.Alpha)
 					cl = Helpers.RgbaToPRgba(cl);
 				return Helpers.MulRgba(Tint, cl);
 			}
@@ -1567,7 +1567,7 @@ namespace Cobalt.UI
 				int vertWriteI;
 				ushort[] indices;
 				int indexWriteI;
-				batch.GetBuffer(ref nQuads, ref estIndices,
+				batch.GetBuffer(ref estVerts, ref estIndices,
 					out verts, out vertWriteI, out indices, out indexWriteI);
 				if (nQuads > estVerts / 4)
 					nQuads = estVerts / 4;
@@ -1800,7 +1800,7 @@ namespace Cobalt.UI
 				return null;
 
 			var player = AudioDevice.CreatePlayer(handle);
-			var playerObj = new SoundPlayer(player);
+			var playerObj = new SoundPlayer(player) { Metatable = this.mtSoundPlayer };
 			return playerObj;
 		}
 		#endregion

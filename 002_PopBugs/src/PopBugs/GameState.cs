@@ -140,7 +140,7 @@ namespace PopBugs {
                 throw new InvalidOperationException();
             IsStarted = true;
             if (rotateView)
-                uiContext.ScreenRotation = ScreenRotation.CW90;
+                uiContext.ScreenRotation = ScreenRotation.Rotate90;
             // Only a 960x544 screen without rotation is flagged as Vita.
             if (ScreenSize == new Size(960, 544) && !rotateView) {
                 script.Globals["build"].ToTable()["isVita"] = true;

@@ -12,6 +12,8 @@ using Henchmen.Lua.Libs;
 using Sce.PlayStation.Core;
 using Sce.PlayStation.Core.Graphics;
 using RngFactory = Cobalt.Base.Rng.LuaRngBinding;
+using BlendMode = Cobalt.Render.BlendMode;
+using FlipBook = Cobalt.Render.FlipBook;
 
 namespace PopBugs.Game {
     public class World : IDisposable {
@@ -686,7 +688,7 @@ namespace PopBugs.Game {
             // The field size depends on screen rotation. It is set before the script runs so the
             // draw table can report it.
             gameFieldSize = (SizeF)RenderSize;
-            if(ScreenRotation == Cobalt.UI.ScreenRotation.Rotate90Cw) {
+            if(ScreenRotation == Cobalt.UI.ScreenRotation.Rotate90) {
                 gameFieldSize = new SizeF(gameFieldSize.Height, gameFieldSize.Width);
             }
             ((Table)script.Globals["draw"])["renderWidth"] = gameFieldSize.Width;
@@ -779,7 +781,7 @@ namespace PopBugs.Game {
             SizeF fieldSize = FieldSize;
             ScreenRotation screenRot = ScreenRotation;
             // In rotated mode the render size is swapped so that the axes match the field.
-            if(screenRot == Cobalt.UI.ScreenRotation.Rotate90Cw) {
+            if(screenRot == Cobalt.UI.ScreenRotation.Rotate90) {
                 // Swap width and height
                 renderSize = new Size(renderSize.Height, renderSize.Width);
             }
@@ -1157,7 +1159,7 @@ namespace PopBugs.Game {
                     Vec2 sEval;
                     Vec2 tEval;
                     Line2.GetClosestPoints(s.CenterLine, t.CenterLine,
-                                                       ref sLineParam, ref tLineParam);
+                                                       out sLineParam, out tLineParam);
                     sEval = s.CenterLine.Evaluate(sLineParam);
                     tEval = t.CenterLine.Evaluate(tLineParam);
                     // The axis points from A's closest point toward B's closest point.
@@ -1374,8 +1376,8 @@ namespace PopBugs.Game {
 
                     {"blend", new Table {
                         {"solid", (double)BlendMode.Solid},
-                        {"blend", (double)BlendMode.Blend},
-                        {"alphaBlend", (double)BlendMode.AlphaBlend},
+                        {"blend", (double)BlendMode.Alpha},
+                        {"alphaBlend", (double)BlendMode.PremultipliedAlpha},
                         {"additive", (double)BlendMode.Additive}
                     }}
                 }},
@@ -2214,7 +2216,7 @@ namespace PopBugs.Game {
             batch.ScreenSize = RenderSize;
             batch.Transform = Matrix3x3A.Identity;
 
-            if(ScreenRotation == Cobalt.UI.ScreenRotation.Rotate90Cw) {
+            if(ScreenRotation == Cobalt.UI.ScreenRotation.Rotate90) {
                 // In rotated mode the field is turned a quarter turn, and width and height swap
                 // roles in the scale. Y is negated so that field Y points up.
                 batch.RootTransform =
@@ -2322,7 +2324,7 @@ namespace PopBugs.Game {
                 }
 
                 Matrix3x3A transform = default(Matrix3x3A);
-                Matrix3x3A.Multiply(ref renderMat, ref slotState.Matrix, ref transform);
+                Matrix3x3A.Multiply(ref renderMat, ref slotState.Matrix, out transform);
                 // Only the linear part is scaled by the atlas scale, which leaves the translation
                 // unchanged.
                 transform.M11 *= atlasScale;
@@ -2352,7 +2354,7 @@ namespace PopBugs.Game {
             Matrix3x3A renderMat;
             GetDrawableRenderMatrix(animFsQuad, out renderMat);
             Matrix3x3A transform = default(Matrix3x3A);
-            Matrix3x3A.Multiply(ref renderMat, ref slotState.Matrix, ref transform);
+            Matrix3x3A.Multiply(ref renderMat, ref slotState.Matrix, out transform);
             transform.M11 *= atlasScale;
             transform.M12 *= atlasScale;
             transform.M21 *= atlasScale;
@@ -2368,7 +2370,7 @@ namespace PopBugs.Game {
             batch.BlendMode = animFsQuad.BlendMode;
             // Repeat lets the sprite tile beyond its edges. The batch state is reset afterwards
             // for other drawables.
-            batch.WrapMode = WrapMode.Repeat;
+            batch.WrapMode = WrapMode.Wrap;
             batch.Transform = Matrix3x3A.Identity;
             
             TriBatch.Vertex[] dstVertBuf;
@@ -2409,7 +2411,7 @@ namespace PopBugs.Game {
             
             batch.ReleaseBuffer(4, 2);
             batch.WrapMode = WrapMode.Clamp;
-            batch.BlendMode = BlendMode.Blend;
+            batch.BlendMode = BlendMode.Alpha;
         }
         
         void DrawFullscreenQuad(FullScreenQuadDrawable fsQuad) {
@@ -2427,7 +2429,7 @@ namespace PopBugs.Game {
             batch.Transform = new Matrix3x3A(screenSize.X / size.X, 0, -screenSize.X / 2 - borderThickness * screenSize.X / size.X, 0, screenSize.Y / size.Y, -screenSize.Y / 2 - borderThickness * screenSize.Y / size.Y);
             batch.BlendMode = fsQuad.BlendMode;
             DrawSprite(spr, fsQuad.Tint);
-            batch.BlendMode = BlendMode.Blend;
+            batch.BlendMode = BlendMode.Alpha;
         }
 
         static Vec2 RoundOut(Vec2 v) {
@@ -2517,7 +2519,7 @@ namespace PopBugs.Game {
                 Matrix3x3A slotMat = skSlotAtt.Skeleton.Pose.SlotStates[skSlotAtt.SlotIndex].Matrix;
 
                 mtx = default(Matrix3x3A);
-                Matrix3x3A.Multiply(ref skelMat, ref slotMat, ref mtx);
+                Matrix3x3A.Multiply(ref skelMat, ref slotMat, out mtx);
                 return;
             }
 
