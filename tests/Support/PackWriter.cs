@@ -75,7 +75,13 @@ namespace PopBugs.Tests
                 return ms.ToArray();
             }
             if (codec == Lz4)
-                return K4os.Compression.LZ4.LZ4Pickler.Pickle(body);
+            {
+                // One raw LZ4 block, as Lz4DecoderStream reads it.
+                var block = new byte[K4os.Compression.LZ4.LZ4Codec.MaximumOutputSize(body.Length)];
+                int length = K4os.Compression.LZ4.LZ4Codec.Encode(body, 0, body.Length, block, 0, block.Length);
+                Array.Resize(ref block, length);
+                return block;
+            }
             return body;
         }
     }
