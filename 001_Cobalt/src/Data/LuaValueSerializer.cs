@@ -116,6 +116,8 @@ namespace Cobalt.Data
 					var table = (Table)val;
 					if (table.GetType() != typeof(Table))
 						throw new ArgumentException("Can't serialize custom object types.");
+					if (objTable.ContainsKey(val))
+						break; // already gathered: a shared or cyclic table is walked once
 
 					objTable.RegisterObject(val);
 					foreach (var kv in table)

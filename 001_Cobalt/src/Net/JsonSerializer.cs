@@ -119,7 +119,7 @@ namespace Cobalt.Net
 				case (int)'n':
 					return ParseLiteral();
 				default:
-					throw new Exception();
+					throw new InvalidJsonException("Invalid value.");
 			}
 		}
 
@@ -280,7 +280,7 @@ namespace Cobalt.Net
 			strBuilder.Append((char)ch);
 
 			// Consume the integer significant digits.
-			if (PeekOptChar() == '0' && ch == '0')
+			if (ch == '0' && PeekOptChar() >= '0' && PeekOptChar() <= '9')
 				throw new InvalidJsonException("Leading non-significant zeroes are not permitted.");
 			for (;;)
 			{
