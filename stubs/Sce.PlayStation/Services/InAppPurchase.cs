@@ -2,7 +2,8 @@
 // unpaid. The product list is read from the app's /Application/app.xml, as on the device. Each request
 // runs until the next poll (the next State read or the next frame's events), then finishes: product and
 // ticket info come back OK, and a purchase fails, so nothing is bought, unless a test has switched the
-// service to paid with SetPaidForTesting.
+// service to paid with SetPaidForTesting. A test may also make it unreachable (SetUnreachableForTesting):
+// every request then finishes with Error.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -56,6 +57,7 @@ namespace Sce.PlayStation.Core.Services
     public class InAppPurchaseDialog : IDisposable
     {
         private static bool paid;
+        private static bool unreachable;
 
         private CommonDialogState state = CommonDialogState.None;
         private Action finish;
@@ -67,6 +69,14 @@ namespace Sce.PlayStation.Core.Services
         public static void SetPaidForTesting(bool isPaid)
         {
             paid = isPaid;
+        }
+
+        /// <summary>
+        /// For tests only: with true, no request reaches the service.
+        /// </summary>
+        public static void SetUnreachableForTesting(bool isUnreachable)
+        {
+            unreachable = isUnreachable;
         }
 
         public InAppPurchaseDialog()
@@ -142,6 +152,7 @@ namespace Sce.PlayStation.Core.Services
             Command = command;
             this.state = CommonDialogState.Running;
             this.finish = onFinish;
+            if (unreachable) this.finish = () => { Result = CommonDialogResult.Error; };
         }
 
         private void Poll()

@@ -1,0 +1,116 @@
+using System.Collections.Generic;
+using System.Reflection;
+using Henchmen.Lua;
+using Sce.PlayStation.Core.Environment;
+using Sce.PlayStation.Core.Services;
+using Sce.PlayStation.HighLevel.UI;
+using Xunit;
+
+namespace PopBugs.Tests
+{
+    /// <summary>
+    /// The in-app purchase store as the running game opens it: AppMain over the shipped game.lua, frames as
+    /// AppMain.Main runs them. AppMain is static, so it is initialized once and every store test lives here.
+    /// Screen pixels: Purchase 165,411 and Back 689,411 (Panel_1 37,67 plus the buttons' 0,316 and 524,316,
+    /// 256x56); a message's OK 480,370.
+    /// </summary>
+    public class StoreTests
+    {
+        static State script;
+        static readonly List<string> completions = new List<string>();
+
+        static void OpenStore(int productIndex)
+        {
+            if (script == null)
+            {
+                AppMain.Initialize();
+                object game = typeof(AppMain).GetField("gameState", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                script = (State)typeof(GameState).GetField("script", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
+                script.Globals["purchaseComplete"] = new UserCallback(l => {
+                    completions.Add((int)l[1] + " " + l[2].ToLString() + " " + l[3].ToBool().ToString().ToLower());
+                    return 0;
+                });
+            }
+            completions.Clear();
+            script.SetStack(productIndex, "x");
+            script.Call(script.Globals["makeIAP"].ToCallable(), 2, 0);
+            for (int i = 0; i < 6; i++)
+                Frame("");
+        }
+
+        static void Frame(string input)
+        {
+            SystemEvents.HandleInputLine(input);
+            AppMain.Update();
+            AppMain.Render();
+        }
+
+        // A touch is released on the frame after its line; a request started then finishes on the next.
+        static void Press(int x, int y)
+        {
+            Frame("touch " + x + " " + y);
+            for (int i = 0; i < 3; i++)
+                Frame("");
+        }
+
+        static string Message()
+        {
+            var dialogs = (List<Dialog>)typeof(UISystem).GetField("Dialogs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return dialogs.Count == 0 ? null : ((MessageDialog)dialogs[dialogs.Count - 1]).Message;
+        }
+
+        [Fact]
+        public void UnpaidPurchaseBuysNothingAndBackReportsFailure()
+        {
+            OpenStore(0);
+            Assert.IsType<Store.PBStore>(UISystem.CurrentScene);
+            Press(165, 411);
+            Assert.Null(Message());
+            Assert.Empty(completions);
+            Press(689, 411);
+            Assert.Null(UISystem.CurrentScene);
+            Assert.Equal(new[] { "0 x false" }, completions);
+        }
+
+        [Fact]
+        public void UnreachableStoreShowsSorryAndClosingItReportsFailure()
+        {
+            InAppPurchaseDialog.SetUnreachableForTesting(true);
+            try
+            {
+                OpenStore(0);
+            }
+            finally
+            {
+                InAppPurchaseDialog.SetUnreachableForTesting(false);
+            }
+            Assert.Equal("Sorry. We cannot access the store now.", Message());
+            Assert.Empty(completions);
+            Press(480, 370);
+            Assert.Null(Message());
+            Assert.Null(UISystem.CurrentScene);
+            Assert.Equal(new[] { "0 x false" }, completions);
+        }
+
+        [Fact]
+        public void PaidPurchaseOfTheChosenRowReportsSuccessOnceItsMessageCloses()
+        {
+            // Row 1, so a store that buys its first row whatever the index fails.
+            InAppPurchaseDialog.SetPaidForTesting(true);
+            try
+            {
+                OpenStore(1);
+                Press(165, 411);
+            }
+            finally
+            {
+                InAppPurchaseDialog.SetPaidForTesting(false);
+            }
+            Assert.Equal("You purchased \"Extra Pins\"", Message());
+            Assert.Empty(completions);
+            Press(480, 370);
+            Assert.Null(UISystem.CurrentScene);
+            Assert.Equal(new[] { "1 x true" }, completions);
+        }
+    }
+}
