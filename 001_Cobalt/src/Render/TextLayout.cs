@@ -346,6 +346,7 @@ namespace Cobalt.Render
 			while (index < endIndex && lines.Count < maxLines) {
 				int numSpaces = 0;
 				float widthBeforeLastSpace = 0.0f;
+				int lengthBeforeLastSpace = 0;
 				int indexBeforeLastSpace = index;
 				int prevChar = -1;
 				float prevKerningComponent = 0.0f;
@@ -408,6 +409,7 @@ namespace Cobalt.Render
 					if (ch == ' ') {
 						indexBeforeLastSpace = index - 1;
 						widthBeforeLastSpace = line.Bounds.Width;
+						lengthBeforeLastSpace = line.Length;
 						numSpaces += 1;
 					}
 
@@ -461,6 +463,7 @@ namespace Cobalt.Render
 							index = indexBeforeLastSpace;
 							numSpaces -= 1;
 							line.Bounds.Width = widthBeforeLastSpace;
+							line.Length = lengthBeforeLastSpace;
 							// For now XJustify holds the number of spaces left inside the line,
 							// not pixels. It is turned into pixels per space during placement.
 							// Only lines broken at a space get a count, so lines ending at a
@@ -470,7 +473,7 @@ namespace Cobalt.Render
 
 						// If we didn't add at least one character then we never will,
 						// so truncate it after a single character.
-						if (line.Length == 0) {
+						else if (line.Length == 0) {
 							// A single glyph wider than the box still gets its own line. Otherwise
 							// this loop would never move forward. The glyph's bytes are already
 							// consumed, so it ends up clipped.
@@ -551,9 +554,10 @@ namespace Cobalt.Render
 					offsetY += (clipRect.Height - totalHeight);
 					break;
 				case TextPlacement.Justified:
-					// A single line has Y 0 and cannot be spread out, so it is centred instead.
+					// The last line ends at the bottom, as with Far. A single line has Y 0 and
+					// cannot be spread out, so it is centred instead.
 					if (lastLine.Bounds.Y > 0) {
-						lineScaleY = (clipRect.Height - lastLine.Bounds.Y) / lastLine.Bounds.Y;
+						lineScaleY = (clipRect.Height - lastLine.Bounds.Height) / lastLine.Bounds.Y;
 					} else {
 						offsetY += (clipRect.Height - totalHeight) / 2;
 					}

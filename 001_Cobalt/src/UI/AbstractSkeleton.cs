@@ -474,9 +474,8 @@ namespace Cobalt.UI
 
 			public int Compare(InterjectedGroup x, InterjectedGroup y)
 			{
-				// Subtraction cannot overflow here, because indexes range from -1 to MaxValue and
-				// 1 minus -1 fits.
-				return x.SlotIndex - y.SlotIndex;
+				// CompareTo, since indexes range from -1 to MaxValue and their difference can overflow.
+				return x.SlotIndex.CompareTo(y.SlotIndex);
 			}
 
 			public static readonly InterjectedGroupComparer Instance = new InterjectedGroupComparer();

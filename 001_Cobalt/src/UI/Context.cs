@@ -1449,11 +1449,11 @@ namespace Cobalt.UI
 				}
 				else if (nReveal != -1)
 				{
-					if (glyph.Index >= nReveal)
+					if (glyph.Index > nReveal)
 						return;
-					// Index nReveal - 1 is the partially revealed glyph; glyphs at nReveal or
-					// later end this layer.
-					mod = (glyph.Index == nReveal - 1) ? revealFrac : 1;
+					// Index nReveal is the partially revealed glyph; glyphs after it end this
+					// layer.
+					mod = (glyph.Index == nReveal) ? revealFrac : 1;
 				}
 				else
 					mod = 1;
