@@ -42,11 +42,24 @@ namespace Henchmen.Lua
 			return owners.GetValue(m, x => new Table(x));
 		}
 
-		/// <summary>Raw get and set; a missing key reads as nil, and setting nil removes the key.</summary>
+		/// <summary>Raw get and set; a missing key reads as nil, and setting nil removes the key.
+		/// A C# __index yields exactly one value, as an index expression does: no result reads as nil.</summary>
 		public Value this[Value key]
 		{
 			get { return new Value(M.RawGet(key.Dyn)); }
-			set { M.Set(key.Dyn, value.Dyn); }
+			set
+			{
+				var v = value.Dyn;
+				if (v.Type == DataType.ClrFunction && key.Dyn.String == "__index")
+				{
+					var index = v.Callback;
+					v = DynValue.NewCallback((c, args) => {
+						var result = index.Invoke(c, args.GetArray());
+						return result.Type == DataType.Void ? DynValue.Nil : result;
+					});
+				}
+				M.Set(key.Dyn, v);
+			}
 		}
 
 		public void Add(Value key, Value value)

@@ -132,6 +132,12 @@ namespace Henchmen.Lua
 			{
 				return Table.Vm.Call(fn, args);
 			}
+			catch (ScriptRuntimeException e) when (e.InnerException != null && !(e.InnerException is InterpreterException))
+			{
+				// A C# callback's exception that no pcall caught comes out as itself.
+				System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(e.InnerException);
+				throw;
+			}
 			finally
 			{
 				running = outer;
@@ -167,6 +173,11 @@ namespace Henchmen.Lua
 					results[i] = l.stack[l.stack.Count - count + i].Dyn;
 				return count == 0 ? DynValue.Void : count == 1 ? results[0] : DynValue.NewTuple(results);
 			}
+			catch (System.Exception e) when (!(e is InterpreterException))
+			{
+				// Raised as a Lua error with the bare message, so that pcall catches it.
+				throw new ScriptRuntimeException(e) { DoNotDecorateMessage = true };
+			}
 			finally
 			{
 				l.stack.RemoveRange(l.frameBase, l.stack.Count - l.frameBase);
@@ -187,7 +198,7 @@ namespace Henchmen.Lua
 
 		public Function LoadFunction(Stream source)
 		{
-			return Function.Load(source, Globals);
+			return source == null ? null : Function.Load(source, Globals);
 		}
 	}
 }

@@ -28,6 +28,18 @@ namespace PopBugs.Tests
         }
 
         [Fact]
+        public void PcallCatchesEngineErrorsAMissingFieldIsNilAndAMissingScriptFails()
+        {
+            using (var h = new GameHarness("game.lua", @"
+                    local r = rng.cng1()
+                    record(pcall(r.next, r, 0))
+                    record(type(ui.group().noSuchField))
+                    record(pcall(exec, 'lib/missing.lua'))
+                    record((pcall(level.begin, 'missing.lua')))").Start())
+                Assert.Equal(new[] { "false interval is empty", "nil", "false The script could not be loaded.", "false" }, h.Calls);
+        }
+
+        [Fact]
         public void AScriptErrorComesOutOfTheCallAsAnException()
         {
             using (var h = new GameHarness("game.lua", "local t = nil; t.x = 1"))
