@@ -64,14 +64,15 @@ namespace Cobalt
         }
 
         /// <summary>
-        /// Looks the name up by its UTF-8 bytes, so no UTF-16 string is built.
+        /// Looks the name up by its UTF-8 bytes, so no UTF-16 string is built. No name (nil or
+        /// empty) finds nothing.
         /// </summary>
         public static Sprite FindSprite(SpriteSet sprSet, LString name)
         {
             byte[] data;
             int off, len;
             name.UnsafeGetDataBuffer(out data, out off, out len);
-            return sprSet.FindSprite(data, off, len);
+            return len == 0 ? null : sprSet.FindSprite(data, off, len);
         }
 
         public static FlipBook FindFlipBook(SpriteSet sprSet, LString name)
@@ -79,7 +80,7 @@ namespace Cobalt
             byte[] data;
             int off, len;
             name.UnsafeGetDataBuffer(out data, out off, out len);
-            return sprSet.FindFlipBook(data, off, len);
+            return len == 0 ? null : sprSet.FindFlipBook(data, off, len);
         }
 
         /// <summary>

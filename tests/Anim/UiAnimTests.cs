@@ -73,6 +73,20 @@ namespace PopBugs.Tests
         }
 
         [Fact]
+        public void AFlipBookWithNoIdleAnimationDrawsNothingBeforeAndAfterItPlays()
+        {
+            using (var h = AnimData.Game(Menu + @"
+                fb = ui.flipBook() fb:source('ui/atlas') fb:offset(100, 100) m:addChild(fb)
+                fb.onAnimEnded = function() record('ended') end"))
+            {
+                Steps(h, "", "", "fb:play('blink')", "2 6 x 100..116 y 100..108");
+                Until(h, "", 1);
+                h.Frame();
+                Assert.Equal("", h.DrawList());
+            }
+        }
+
+        [Fact]
         public void ASkelAnimDrawsItsPoseRemapsSpritesAttachesGroupsAndCullsOffScreenPieces()
         {
             // The 40x2 "bug" hangs off the bone at the item origin, drawn y up; never played, "walk"

@@ -78,6 +78,13 @@ namespace PopBugs.Tests
         }
 
         [Fact]
+        public void LoadMenuFromFileOfAMissingFileGivesNil()
+        {
+            using (var h = new GameHarness("game.lua", "record(tostring(ui.loadMenuFromFile('nosuch.pack')))").Start())
+                Assert.Equal(new[] { "nil" }, h.Calls);
+        }
+
+        [Fact]
         public void IndexFindsEveryKeyAlsoInASharedBucketAndMissesPrefixesAndExtensions()
         {
             using (var h = Registered())

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Xunit;
 
 namespace PopBugs.Tests
@@ -169,6 +170,23 @@ namespace PopBugs.Tests
             {
                 h.Frames(30);
                 Assert.Equal(new[] { "out,top", "", "in,out,long,top" }, h.Calls);
+            }
+        }
+
+        [Fact]
+        public void TheEdgeLinesSpanThePaddedField()
+        {
+            // The two long capsules run from x 700 to 500 across the padded right edge at x 530.
+            using (var h = Level(@"
+                setPlayAreaScreenPadding(50)
+                for _, p in ipairs({ { 250, -200 }, { -250, -200 }, { 0, 0 } }) do
+                    local b = body.new() b:add(0, 0, p[2], 0, 1)
+                    local m = mob.new() m.name = p[2] == 0 and 'out' or p[1] m:body(b) m:pos(700, p[1])
+                end
+                function handleOutOfBounds(m) callOut('r', m.name) end").Start())
+            {
+                h.Frames(30);
+                Assert.Equal(new[] { "out" }, h.Calls.Distinct());
             }
         }
 

@@ -13,6 +13,21 @@ namespace PopBugs.Tests
 
         // Items start not hit-tested: the menu, the group and each area that takes touches say so.
         [Fact]
+        public void AMenuThatHidesItselfInOnUpdateLeavesTheMenusAboveItUpdating()
+        {
+            using (var h = new GameHarness("game.lua", @"
+                for _, name in ipairs({ 'a', 'b', 'c' }) do
+                    local m = ui.menu()
+                    m.onUpdate = function() record(name) if name == 'b' then m:hide() end end
+                    m:show()
+                end").Start())
+            {
+                h.Frames(2);
+                Assert.Equal(new[] { "a", "b", "c", "a", "c" }, h.Calls);
+            }
+        }
+
+        [Fact]
         public void AMenuGroupOfRectangleTextAndButtonImageIsDrawnAndOnlyATouchOverTheImageClicks()
         {
             using (var h = new GameHarness("game.lua", @"

@@ -115,7 +115,11 @@ namespace Cobalt.UI
 
 			// The stream is disposed when loading returns or throws.
 			using (var f = this.FileSystem.Open(path, FileAccess.Read, FileMode.Open, FileFlags.None))
+			{
+				if (f == null)
+					throw new FileNotFoundException("The menu file was not found.", path);
 				return LoadMenu(f);
+			}
 		}
 		#endregion
 
@@ -320,8 +324,14 @@ namespace Cobalt.UI
 			if (cb.IsNotNil)
 				this.scriptThread.Call(cb, 0, 0);
 
-			foreach (var menu in this.menus)
+			// A menu may hide itself in its onUpdate; the menus above it then move down one place.
+			for (int i = 0; i < this.menus.Count; i++)
+			{
+				var menu = this.menus.Items[i];
 				menu.OnTick();
+				if (i < this.menus.Count && this.menus.Items[i] != menu)
+					i--;
+			}
 		}
 
 		#region Lua Bindings

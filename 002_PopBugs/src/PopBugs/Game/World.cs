@@ -982,16 +982,16 @@ namespace PopBugs.Game {
             
             Line2 topWall;
             topWall.P = new Vec2(minX, minY);
-            topWall.V = new Vec2(gameFieldSize.Width, 0);
+            topWall.V = new Vec2(maxX - minX, 0);
             Line2 botWall;
             botWall.P = new Vec2(minX, maxY);
-            botWall.V = new Vec2(gameFieldSize.Width, 0);
+            botWall.V = new Vec2(maxX - minX, 0);
             Line2 leftWall;
             leftWall.P = new Vec2(minX, minY);
-            leftWall.V = new Vec2(0, gameFieldSize.Height);
+            leftWall.V = new Vec2(0, maxY - minY);
             Line2 rightWall;
             rightWall.P = new Vec2(maxX, minY);
-            rightWall.V = new Vec2(0, gameFieldSize.Height);
+            rightWall.V = new Vec2(0, maxY - minY);
             
             for(int i = 0; i < Mobs.Count; ++i) {
                 Mob mob = Mobs.Items[i];
