@@ -8,8 +8,9 @@ using Xunit;
 namespace PopBugs.Tests
 {
     /// <summary>
-    /// Music from a WAVE file and sound effects from AudioClip resources, as scripts play them through
-    /// GameState's AudioDevice. Sounds last 0.2 s; frames come at 60/s at most, so 20 frames outlast one.
+    /// Music from a WAVE or MP3 file and sound effects from AudioClip resources, as scripts play them
+    /// through GameState's AudioDevice. Sounds and songs last about 0.2 s; frames come at 60/s at most,
+    /// so 20 frames outlast one.
     /// </summary>
     public class AudioTests
     {
@@ -24,6 +25,15 @@ namespace PopBugs.Tests
             w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
             w.Write(Encoding.ASCII.GetBytes("data")); w.Write(3200); w.Write(new byte[3200]);
             return ms.ToArray();
+        }
+
+        // A mono 32 kbps 48000 Hz MPEG-1 Layer III file of 9 silent frames of 96 bytes (zeroed side
+        // information and data), 0.216 s.
+        static byte[] Mp3()
+        {
+            var file = new byte[9 * 96];
+            for (int at = 0; at < file.Length; at += 96) { file[at] = 0xFF; file[at + 1] = 0xFB; file[at + 2] = 0x14; file[at + 3] = 0xC0; }
+            return file;
         }
 
         // A pack exporting a 0.2 s clip as "snd".
@@ -54,13 +64,15 @@ namespace PopBugs.Tests
             return (AudioDevice)typeof(GameState).GetField("audioDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(h.Game);
         }
 
-        [Fact]
-        public void MusicLoadsPlaysPausesStopsAndLoops()
+        [Theory]
+        [InlineData("song.wav", 0.2)]
+        [InlineData("song.mp3", 0.216)]
+        public void MusicLoadsPlaysPausesStopsAndLoops(string song, double length)
         {
             using (var h = new GameHarness("game.lua", @"
                 local function r(tag) record(tag, tostring(music.isLoaded()), tostring(music.isPlaying())) end
                 record(tostring(music.load('none.wav')), music.volume(0.5))
-                record(tostring(music.load('song.wav')), music.volume())
+                record(tostring(music.load('" + song + @"')), music.volume())
                 music.setLoop(true, 0.05, 99) music.setLoop(false)
                 music.play() r('play')
                 music.pause() r('pause')
@@ -74,12 +86,12 @@ namespace PopBugs.Tests
                     if n == 60 then r('loop cleared') record(tostring(music.load('none.wav'))) r('unloaded') end
                 end"))
             {
-                h.WriteData("song.wav", Wave());
+                h.WriteData(song, song.EndsWith(".mp3") ? Mp3() : Wave());
                 h.Start();
                 // The volume set before the track was loaded reaches its player; loop points are held to the track.
                 var music = Device(h).BackgroundMusic;
                 var player = (BgmPlayer)music.GetType().GetField("player", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(music);
-                Assert.Equal((0.5f, 0.05, 0.2), (player.Volume, player.LoopStart, player.LoopEnd));
+                Assert.Equal((0.5f, 0.05, length), (player.Volume, player.LoopStart, player.LoopEnd));
                 h.Frames(60);
                 Assert.Equal(new[]
                 {

@@ -1,5 +1,6 @@
 // Stand-in for the PlayStation Mobile SDK: background music from a file. Nothing is heard; the player
-// keeps its settings and its play position, and its duration is known when the file is a WAVE file.
+// keeps its settings and its play position, and its duration is known when the file is a WAVE or an
+// MP3 file.
 using System;
 using System.IO;
 
@@ -19,7 +20,9 @@ namespace Sce.PlayStation.Core.Audio
         /// </summary>
         public Bgm(string filename)
         {
-            this.duration = WaveDuration.Of(File.ReadAllBytes(filename));
+            byte[] file = File.ReadAllBytes(filename);
+            this.duration = WaveDuration.Of(file);
+            if (this.duration == 0) this.duration = Mp3Duration.Of(file);
         }
 
         public BgmPlayer CreatePlayer()

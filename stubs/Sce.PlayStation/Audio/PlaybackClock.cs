@@ -3,6 +3,8 @@
 // playback stops at the duration otherwise.
 using System;
 using System.Diagnostics;
+using System.IO;
+using NLayer;
 
 namespace Sce.PlayStation.Core.Audio
 {
@@ -76,6 +78,22 @@ namespace Sce.PlayStation.Core.Audio
                 at += 8 + (int)((size + 1) & ~1u);
             }
             return byteRate == 0 ? 0 : (double)dataBytes / byteRate;
+        }
+    }
+
+    /// <summary>
+    /// The length in seconds of MPEG audio bytes (an MP3 file) as the NLayer package reads it; 0 for
+    /// anything it doesn't take for MPEG audio.
+    /// </summary>
+    internal static class Mp3Duration
+    {
+        internal static double Of(byte[] file)
+        {
+            try {
+                using (var mp3 = new MpegFile(new MemoryStream(file))) return mp3.Duration.TotalSeconds;
+            } catch (InvalidDataException) {
+                return 0;
+            }
         }
     }
 }
