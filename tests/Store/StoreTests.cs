@@ -1,7 +1,9 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Henchmen.Lua;
 using Sce.PlayStation.Core.Environment;
+using Sce.PlayStation.Core.Graphics;
 using Sce.PlayStation.Core.Services;
 using Sce.PlayStation.HighLevel.UI;
 using Xunit;
@@ -90,6 +92,28 @@ namespace PopBugs.Tests
             Assert.Null(Message());
             Assert.Null(UISystem.CurrentScene);
             Assert.Equal(new[] { "0 x false" }, completions);
+        }
+
+        [Fact]
+        public void TheStoreAndItsMessageAreDrawnWidgetByWidgetAtTheirPlaces()
+        {
+            InAppPurchaseDialog.SetUnreachableForTesting(true);
+            try
+            {
+                OpenStore(1);
+            }
+            finally
+            {
+                InAppPurchaseDialog.SetUnreachableForTesting(false);
+            }
+            var graphics = (GraphicsContext)typeof(AppMain).GetField("graphics", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            string draws = string.Join("|", graphics.PresentedDraws.Select(d => d.ToString().Replace("Triangles 6 texture none ", "")));
+            Press(480, 370);  // closes the store for the next test
+            // Title, Panel_1, the list, row 1 (row 0 is hidden), its check box and four labels, Purchase,
+            // Back; then the message and its OK.
+            Assert.Equal("x 20..511 y 20..56|x 37..817 y 67..439|x 37..817 y 107..371|x 37..817 y 107..195|" +
+                "x 45..101 y 123..179|x 101..145 y 133..169|x 151..471 y 133..169|x 473..637 y 133..169|" +
+                "x 639..740 y 133..169|x 37..293 y 383..439|x 561..817 y 383..439|x 180..780 y 122..422|x 380..580 y 342..398", draws);
         }
 
         [Fact]

@@ -51,7 +51,8 @@ namespace Sce.PlayStation.Core.Environment
 
         /// <summary>
         /// One frame's events, as CheckEvents runs them for one input line: last frame's touches move
-        /// on (Down to Up, Up to gone), then the line applies. "touch X Y" touches screen pixel X,Y;
+        /// on (Down to Up, Up to gone, a held finger to Move), then the line applies. "touch X Y" touches
+        /// screen pixel X,Y; "down X Y" holds a finger down there, "move X Y" moves it and "up" lifts it;
         /// "minimize" and "restore" raise OnMinimized and OnRestored; "screen" prints the draws of the
         /// last presented frame to standard output, one line each; an empty or other line does nothing.
         /// </summary>
@@ -62,7 +63,14 @@ namespace Sce.PlayStation.Core.Environment
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             switch (words.Length == 0 ? "" : words[0]) {
             case "touch":
-                Touch.Press(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture));
+            case "down":
+                Touch.Press(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture), words[0] == "down");
+                break;
+            case "move":
+                Touch.MoveHeld(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture));
+                break;
+            case "up":
+                Touch.Lift();
                 break;
             case "minimize":
                 if (OnMinimized != null) OnMinimized(null, new MinimizedEventArgs());

@@ -1,6 +1,7 @@
-// Stand-in for the PlayStation Mobile SDK: a 960x544 graphics context that renders nothing. It records
-// each draw of a frame and keeps the draws of the last presented frame; SwapBuffers paces frames to
-// 60 per second like the device's vsync.
+// Stand-in for the PlayStation Mobile SDK: a graphics context that renders nothing, on a screen of 960x544
+// or the size that the environment variable PSM_SCREEN_SIZE gives as WIDTHxHEIGHT (544x960, say). It
+// records each draw of a frame and keeps the draws of the last presented frame; SwapBuffers paces frames
+// to 60 per second like the device's vsync.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -11,7 +12,7 @@ namespace Sce.PlayStation.Core.Graphics
 {
     public class GraphicsContext : IDisposable
     {
-        internal const int ScreenWidth = 960, ScreenHeight = 544;
+        internal static readonly int ScreenWidth = ScreenSize(0, 960), ScreenHeight = ScreenSize(1, 544);
 
         /// <summary>
         /// The device has one context; the "screen" input line prints this one's draws.
@@ -31,6 +32,12 @@ namespace Sce.PlayStation.Core.Graphics
         }
 
         public FrameBuffer Screen { get; private set; }
+
+        private static int ScreenSize(int part, int unset)
+        {
+            string size = System.Environment.GetEnvironmentVariable("PSM_SCREEN_SIZE");
+            return size == null ? unset : int.Parse(size.Split('x')[part], CultureInfo.InvariantCulture);
+        }
 
         /// <summary>
         /// The draws of the last presented frame, in order; replaced at each SwapBuffers.
@@ -77,6 +84,15 @@ namespace Sce.PlayStation.Core.Graphics
                 if (i == 0 || y > draw.MaxY) draw.MaxY = y;
             }
             this.drawing.Add(draw);
+        }
+
+        /// <summary>
+        /// Records a draw as DrawArrays would of two untextured triangles over the rectangle at screen
+        /// pixel x,y of the given size; the UI toolkit's widgets are drawn so.
+        /// </summary>
+        internal void DrawRectangle(float x, float y, float width, float height)
+        {
+            this.drawing.Add(new DrawRecord { Mode = DrawMode.Triangles, VertexCount = 6, MinX = x, MaxX = x + width, MinY = y, MaxY = y + height });
         }
 
         public void SwapBuffers()

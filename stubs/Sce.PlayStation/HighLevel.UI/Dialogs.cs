@@ -1,5 +1,6 @@
 // Stand-in for the PlayStation Mobile SDK: the UI toolkit's dialogs. A shown dialog lies above the
-// scene and takes the touches; a message dialog has one OK button that closes it.
+// scene, is drawn above it by UISystem.Render and takes the touches; a message dialog has one OK button
+// that closes it.
 using System;
 
 namespace Sce.PlayStation.HighLevel.UI

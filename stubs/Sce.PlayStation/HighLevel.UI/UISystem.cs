@@ -1,6 +1,6 @@
-// Stand-in for the PlayStation Mobile SDK: the UI toolkit's scene stack. Nothing is drawn and
-// transitions are only kept; Update shows and updates the top scene and delivers released touches to
-// buttons and check boxes.
+// Stand-in for the PlayStation Mobile SDK: the UI toolkit's scene stack. Transitions are only kept;
+// Update shows and updates the top scene and delivers released touches to buttons and check boxes, and
+// Render draws each visible widget as a plain rectangle.
 using System.Collections.Generic;
 using System.Diagnostics;
 using Sce.PlayStation.Core.Graphics;
@@ -75,8 +75,25 @@ namespace Sce.PlayStation.HighLevel.UI
             }
         }
 
+        /// <summary>
+        /// Records one draw for each visible widget of the top scene, below the root, then of each
+        /// shown dialog, parents before children: an untextured rectangle over the widget's screen
+        /// pixels. A hidden widget hides its children.
+        /// </summary>
         public static void Render()
         {
+            if (CurrentScene != null) {
+                foreach (Widget w in CurrentScene.RootWidget.Children) RenderWidget(w, 0, 0);
+            }
+            foreach (Dialog dialog in Dialogs) RenderWidget(dialog, 0, 0);
+        }
+
+        private static void RenderWidget(Widget w, float parentX, float parentY)
+        {
+            if (!w.Visible) return;
+            float left = parentX + w.X, top = parentY + w.Y;
+            GraphicsContext.DrawRectangle(left, top, w.Width, w.Height);
+            foreach (Widget child in w.Children) RenderWidget(child, left, top);
         }
 
         // Later children lie above earlier ones; positions add up through the parents.

@@ -1,6 +1,6 @@
 // Stand-in for the PlayStation Mobile SDK: the UI toolkit's widgets. They keep their settings and
-// their place in the widget tree; nothing is drawn. Buttons and check boxes react to released touches
-// that UISystem.Update delivers.
+// their place in the widget tree; UISystem.Render draws each as a rectangle. Buttons and check boxes
+// react to released touches that UISystem.Update delivers.
 using System;
 using System.Collections.Generic;
 
