@@ -133,6 +133,26 @@ namespace PopBugs.Tests
         }
 
         [Fact]
+        public void ACopiedHandleReadsAsNullOnceItsPlayerServesAnotherClip()
+        {
+            using (var h = new GameHarness("game.lua", "data.registerPack('snd.pack', 'ui/')"))
+            {
+                h.WriteData("snd.pack", SoundPack());
+                h.Start();
+                var resManager = (Cobalt.Data.ResourceManager)typeof(GameState).GetField("resManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(h.Game);
+                var clip = (AudioClip)resManager.Find("ui/snd").GetResource();
+                var first = Device(h).CreatePlayer(clip);
+                ClipPlayer copy = first, other = first; // copies hold no reference of their own
+                first.Release();
+                Device(h).Tick();
+                var second = Device(h).CreatePlayer(clip);
+                second.Play();
+                Assert.False(copy.IsPlaying);
+                Assert.True(other.CloneHandle().IsNullHandle);
+            }
+        }
+
+        [Fact]
         public void UiSoundsPlayAndSoundPlayersHaveTheirMethods()
         {
             using (var h = new GameHarness("game.lua", @"

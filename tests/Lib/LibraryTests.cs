@@ -27,6 +27,8 @@ namespace PopBugs.Tests
             Assert.Equal(-150, (double)list[0]);
             Assert.True(list[2] == true && list[3] == false && list[4] == null);
             Assert.Equal(2.5, obj.GetValueOrDefault("missing", 2.5));
+            var withNull = (JsonObject)JsonSerializer.Load(new StringReader("{\"a\":null}"));
+            Assert.Equal(2.5, withNull.GetValueOrDefault("a", 2.5));
 
             string written = Save(obj);
             Assert.Equal("{\"s\":\"a\\\"b\\/\u00e9\\n\",\"e\":\"\U0001F600\",\"n\":[-150,0.25,true,false,null],\"o\":{},\"l\":[]}", written);

@@ -102,6 +102,18 @@ namespace PopBugs.Tests
             }
         }
 
+        sealed class GetWithBody : CobaltRequest
+        {
+            public GetWithBody(Uri uri) : base(uri, "GET", new MemoryStream(new byte[] { 1 }), ReadText) { }
+        }
+
+        [Fact]
+        public void ABodyOnAGetCompletesWithAnError()
+        {
+            var rq = Run(new GetWithBody(new Uri("http://127.0.0.1:" + FreePort() + "/")));
+            Assert.IsType<ProtocolViolationException>(rq.GetError());
+        }
+
         [Fact]
         public void ARefusedConnectionAndASilentServerCompleteWithAnError()
         {

@@ -95,7 +95,7 @@ namespace Cobalt.Audio
             w.Write(blockAlign);
             w.Write(bitsPerSample);
             if (clip.Format == AudioClipFormat.Adpcm) {
-                w.Write((ushort)(4 + 4 * extraData.Length));
+                w.Write((ushort)(4 + 2 * extraData.Length));
                 // This holds for mono only: a blockAlign of 256 gives 500 samples per block.
                 w.Write((ushort)((blockAlign * 2 / channelCount - 12)));
                 w.Write((ushort)(extraData.Length / 2));

@@ -137,6 +137,7 @@ namespace Cobalt.Audio
                 cur.Next = this.freeList;
                 this.freeList = cur;
             }
+            this.BackgroundMusic.UnloadTrack();
         }
 
         public BackgroundMusicPlayer BackgroundMusic { get; private set; }

@@ -46,7 +46,7 @@ namespace Cobalt.Audio
             set { if (!IsNullHandle) this.player.Volume = value; }
         }
 
-        public bool IsPlaying               { get { return this.player == null ? false : this.player.IsPlaying; } }
+        public bool IsPlaying               { get { return IsNullHandle ? false : this.player.IsPlaying; } }
 
         public void Play()                  { if (IsNullHandle) return; this.player.Play(); }
         public void Pause()                 { if (IsNullHandle) return; this.player.Pause(); }
@@ -68,7 +68,7 @@ namespace Cobalt.Audio
 
         public ClipPlayer CloneHandle()
         {
-            return new ClipPlayer(this.player);
+            return new ClipPlayer(IsNullHandle ? null : this.player);
         }
     }
 }

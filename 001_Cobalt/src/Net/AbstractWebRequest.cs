@@ -249,7 +249,14 @@ namespace Cobalt.Net
 		private static void DoBeginWriteRequestData(object arg)
 		{
 			var this_ = (AbstractWebRequest)arg;
-			this_.request.BeginGetRequestStream(DoEndWriteRequestDataCb, this_);
+			try
+			{
+				this_.request.BeginGetRequestStream(DoEndWriteRequestDataCb, this_);
+			}
+			catch (Exception ex)
+			{
+				this_.SetError(ex);
+			}
 		}
 
 		private static void DoEndWriteRequestData(IAsyncResult arg)

@@ -18,11 +18,10 @@ namespace Cobalt.Net
 		public T GetValueOrDefault<T>(string key, T defaultValue = default(T))
 		{
 			JsonValue jsonValue;
-			if (!values.TryGetValue(key, out jsonValue))
+			if (!values.TryGetValue(key, out jsonValue) || jsonValue == null)
 				return defaultValue;
 			if (jsonValue is T)
 				return (T)(object)jsonValue;
-			// A key present with a null value throws here, since GetValue is called on null.
 			return (T)jsonValue.GetValue();
 		}
 

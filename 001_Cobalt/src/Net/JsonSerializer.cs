@@ -557,9 +557,13 @@ namespace Cobalt.Net
 					++si;
 				}
 
-				// Control characters other than the five with short escapes cannot be written.
+				// Control characters other than the five with short escapes are written as \u00XX.
 				if (ch < 32 && ch != '\b' && ch != '\f' && ch != '\n' && ch != '\r' && ch != '\t')
-					throw new InvalidDataException("Invalid character in string.");
+				{
+					foreach (char c in "\\u" + ch.ToString("x4"))
+						stream.WriteByte((byte)c);
+					continue;
+				}
 
 				if (ch < 128)
 				{
