@@ -76,7 +76,7 @@ namespace PopBugs.Tests
                 callbacks.loop = function() d:idleAnim('walk') d:playAnim('walk', 1, -1.2) end
                 callbacks.hide = function() d:hideParts('ug') end
                 callbacks.show = function() d:showParts('bu') end
-                callbacks.go = function() d:resume() d:playSpeed(2) d:playAnim('walk') d:queueDestroy(nil, 0.5) end"))
+                callbacks.go = function() d:resume() d:playSpeed(2) d:playAnim('walk') d:queueDestroy(0.5) end"))
             {
                 var steps = new[]
                 {

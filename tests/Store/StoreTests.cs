@@ -61,6 +61,11 @@ namespace PopBugs.Tests
             return dialogs.Count == 0 ? null : ((MessageDialog)dialogs[dialogs.Count - 1]).Message;
         }
 
+        static List<Widget> Children(Widget w)
+        {
+            return (List<Widget>)typeof(Widget).GetField("Children", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(w);
+        }
+
         [Fact]
         public void UnpaidPurchaseBuysNothingAndBackReportsFailure()
         {
@@ -109,11 +114,38 @@ namespace PopBugs.Tests
             var graphics = (GraphicsContext)typeof(AppMain).GetField("graphics", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             string draws = string.Join("|", graphics.PresentedDraws.Select(d => d.ToString().Replace("Triangles 6 texture none ", "")));
             Press(480, 370);  // closes the store for the next test
-            // Title, Panel_1, the list, row 1 (row 0 is hidden), its check box and four labels, Purchase,
-            // Back; then the message and its OK.
-            Assert.Equal("x 20..511 y 20..56|x 37..817 y 67..439|x 37..817 y 107..371|x 37..817 y 107..195|" +
-                "x 45..101 y 123..179|x 101..145 y 133..169|x 151..471 y 133..169|x 473..637 y 133..169|" +
-                "x 639..740 y 133..169|x 37..293 y 383..439|x 561..817 y 383..439|x 180..780 y 122..422|x 380..580 y 342..398", draws);
+            // Title, Panel_1, the three column headers, the list, row 1 (row 0 is hidden), its check box and
+            // four labels (price and ticket under their headers), Purchase, Back; then the message and its OK.
+            Assert.Equal("x 20..511 y 20..56|x 37..817 y 67..439|x 131..508 y 67..103|x 510..674 y 67..103|" +
+                "x 676..777 y 67..103|x 37..817 y 107..371|x 37..817 y 107..195|" +
+                "x 45..101 y 123..179|x 101..145 y 133..169|x 151..471 y 133..169|x 510..674 y 133..169|" +
+                "x 676..777 y 133..169|x 37..293 y 383..439|x 561..817 y 383..439|x 180..780 y 122..422|x 380..580 y 342..398", draws);
+        }
+
+        [Fact]
+        public void InEitherLayoutTheHeadersListAndButtonsLieApartInsidePanel1WithinTheDesignSize()
+        {
+            OpenStore(0);
+            var store = (Store.PBStore)UISystem.CurrentScene;
+            foreach (var orientation in new[] { LayoutOrientation.Vertical, LayoutOrientation.Horizontal })
+            {
+                store.SetWidgetLayout(orientation);
+                Widget panel = Children(store.RootWidget)[1];
+                Assert.True(panel.X >= 0 && panel.X + panel.Width <= store.DesignWidth && panel.Y + panel.Height <= store.DesignHeight);
+                Assert.Equal(6, Children(panel).Count);  // Panel_1 clips them: three headers, the list, two buttons
+                for (int i = 0; i < Children(panel).Count; i++)
+                {
+                    Widget w = Children(panel)[i];
+                    Assert.True(w.X >= 0 && w.Y >= 0 && w.X + w.Width <= panel.Width && w.Y + w.Height <= panel.Height, w.Name);
+                    for (int j = 0; j < i; j++)
+                    {
+                        Widget o = Children(panel)[j];
+                        Assert.True(w.X >= o.X + o.Width || o.X >= w.X + w.Width || w.Y >= o.Y + o.Height || o.Y >= w.Y + w.Height, w.Name + " " + o.Name);
+                    }
+                }
+            }
+            Press(689, 411);
+            Assert.Null(UISystem.CurrentScene);
         }
 
         [Fact]

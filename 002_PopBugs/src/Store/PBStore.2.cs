@@ -37,51 +37,50 @@ namespace Store
 					}
 					
 					{
-						Label_2.SetPosition( 277, 78 );
+						Label_2.SetPosition( 64, 0 );
 						Label_2.SetSize( 214, 36 );
 						Label_2.Anchors = Anchors.Top | Anchors.Height | Anchors.Left | Anchors.Width;
 						Label_2.Visible = true;
 					}
 					
 					{
-						Label_3.SetPosition( 500, 78 );
-						Label_3.SetSize( 214, 36 );
+						Label_3.SetPosition( 280, 0 );
+						Label_3.SetSize( 80, 36 );
 						Label_3.Anchors = Anchors.Top | Anchors.Height | Anchors.Left | Anchors.Width;
 						Label_3.Visible = true;
 					}
 					
 					{
-						Label_4.SetPosition( 500, 78 );
-						Label_4.SetSize( 214, 36 );
+						Label_4.SetPosition( 360, 0 );
+						Label_4.SetSize( 80, 36 );
 						Label_4.Anchors = Anchors.Top | Anchors.Height | Anchors.Left | Anchors.Width;
 						Label_4.Visible = true;
 					}
 					
 					{
-						IAPListPanel.SetPosition( 40, 120 );
-						// This list width is larger than the 480 design width in portrait.
-						IAPListPanel.SetSize( 854, 400 );
+						IAPListPanel.SetPosition( 0, 40 );
+						IAPListPanel.SetSize( 440, 640 );
 						IAPListPanel.Anchors = Anchors.Top | Anchors.Height | Anchors.Left | Anchors.Width;
 						IAPListPanel.Visible = true;
 					}
 					
 					{
-						PurchaseButton.SetPosition( 280, 384 );
+						PurchaseButton.SetPosition( 0, 704 );
 						PurchaseButton.SetSize( 214, 56 );
 						PurchaseButton.Anchors = Anchors.Top | Anchors.Height | Anchors.Left | Anchors.Width;
 						PurchaseButton.Visible = true;
 					}
 					
 					{
-						BackButton.SetPosition( 520, 384 );
+						BackButton.SetPosition( 226, 704 );
 						BackButton.SetSize( 214, 56 );
 						BackButton.Anchors = Anchors.Top | Anchors.Height | Anchors.Left | Anchors.Width;
 						BackButton.Visible = true;
 					}
 					
 					{
-						Panel_1.SetPosition( 227, 29 );
-						Panel_1.SetSize( 100, 100 );
+						Panel_1.SetPosition( 20, 67 );
+						Panel_1.SetSize( 440, 760 );
 						Panel_1.Anchors = Anchors.Top | Anchors.Height | Anchors.Left | Anchors.Width;
 						Panel_1.Visible = true;
 					}
@@ -155,8 +154,8 @@ namespace Store
 					{
 						Panel_1.SetPosition( 37, 67 );
 						Panel_1.SetSize( 780, 372 );
-						// Panel_1 holds the list and both buttons, so their positions are relative
-						// to it.
+						// Panel_1 holds the headers, the list and both buttons, so their positions
+						// are relative to it.
 						Panel_1.Anchors = Anchors.Top | Anchors.Bottom | Anchors.Left | Anchors.Right;
 						Panel_1.Visible = true;
 					}
@@ -220,8 +219,7 @@ namespace Store
 			Label_2.TextColor = new UIColor(1f, 1f, 1f, 1f);
 			Label_2.Font = new UIFont(FontAlias.System, 25, FontStyle.Regular);
 			Label_2.LineBreak = LineBreak.Character;
-			// Column headers start hidden; SetWidgetLayout makes them visible again. They are
-			// never added to the root, so they are not drawn.
+			// Column headers start hidden; SetWidgetLayout makes them visible again.
 			Label_2.Visible = false;
 			
 			Label_3.TextColor = new UIColor(1f, 1f, 1f, 1f);
@@ -252,8 +250,11 @@ namespace Store
 			// it.
 			Panel_1.BackgroundColor = new UIColor(0.6f, 0.6f, 0.6f, 0.0f);
 			Panel_1.Clip = true;
-			// List and buttons are children of Panel_1, and Panel_1 and the title are children of
-			// the root.
+			// Headers, list and buttons are children of Panel_1, and Panel_1 and the title are
+			// children of the root.
+			Panel_1.AddChildLast(Label_2);
+			Panel_1.AddChildLast(Label_3);
+			Panel_1.AddChildLast(Label_4);
 			Panel_1.AddChildLast(IAPListPanel);
 			Panel_1.AddChildLast(PurchaseButton);
 			Panel_1.AddChildLast(BackButton);

@@ -92,8 +92,8 @@ namespace Store
 			TicketLabel.Font = new UIFont(FontAlias.System, 25, FontStyle.Regular);
 			TicketLabel.HorizontalAlignment = HorizontalAlignment.Right;
 			
-			// Row size the store gives a shown row; the columns line up with Label_2 to Label_4 of
-			// the store, less Panel_1's offset.
+			// Row size the store gives a shown row; the price and ticket columns line up with the
+			// store's Label_3 and Label_4.
 			SetSize( 780, 88 );
 			
 			CheckBox_1.SetPosition( 8, 16 );
@@ -105,10 +105,10 @@ namespace Store
 			NameLabel.SetPosition( 114, 26 );
 			NameLabel.SetSize( 320, 36 );
 			
-			PriceLabel.SetPosition( 436, 26 );
+			PriceLabel.SetPosition( 473, 26 );
 			PriceLabel.SetSize( 164, 36 );
 			
-			TicketLabel.SetPosition( 602, 26 );
+			TicketLabel.SetPosition( 639, 26 );
 			TicketLabel.SetSize( 101, 36 );
 			
 			AddChildLast(CheckBox_1);

@@ -1975,7 +1975,7 @@ namespace PopBugs.Game {
 
         int Script_DrawableSkeleton_QueueDestroy(Thread l) {
             BasicSkeletonDrawable drw = (BasicSkeletonDrawable)(Table)l[1];
-            drw.QueueAnimation(BasicSkeletonDrawable.DestroyAnimName, TimeSpan.FromSeconds(l[3].ToDouble()));
+            drw.QueueAnimation(BasicSkeletonDrawable.DestroyAnimName, TimeSpan.FromSeconds(l[2].ToDouble()));
             return 0;
         }
 
