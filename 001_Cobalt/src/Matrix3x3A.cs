@@ -251,8 +251,7 @@ namespace Cobalt
                 // expression.
                 dst.M13 = inv * (src.M12 * src.M23 - src.M13 * src.M22);
                 dst.M23 = inv * (src.M21 * src.M13 - src.M23 * src.M11);
-                // On success this out value is 1/det rather than det.
-                determinant = inv;
+                determinant = det;
             }
         }
 
@@ -278,15 +277,15 @@ namespace Cobalt
             scale.X = C1.Length;
             scale.Y = C2.Length;
 
-            // Acos returns an angle in [0, pi] with no sign, so clockwise and counter-clockwise
-            // rotations give the same result. A ratio that rounding pushes above 1 yields NaN.
-            // When both scales are degenerate the rotation falls back to zero.
+            // Atan2 keeps the sign. Item builds its matrix from the negated angle, so the angle is
+            // read back negated too and an item's rotation comes back as it was set. When both
+            // scales are degenerate the rotation falls back to zero.
             rotation =
                 Math.Abs(scale.X) > 0.001f ?
-                Angle.FromRadians((float) Math.Acos(M11 / scale.X)) :
+                Angle.FromRadians((float) Math.Atan2(-M21, M11)) :
                 (
                     Math.Abs(scale.Y) > 0.001f ?
-                    Angle.FromRadians((float) Math.Acos(M22 / scale.Y)) :
+                    Angle.FromRadians((float) Math.Atan2(M12, M22)) :
                     Angle.Zero
                 );
 

@@ -61,9 +61,8 @@ namespace Cobalt
     {
       if (Items == null || Count == Items.Length)
       {
-        // Doubles the capacity, or starts at 16 when there is no array. A capacity of 0 from new
-        // SList(0) is also treated as full and grows to 0, so Add then writes out of range.
-        Array.Resize<T>(ref Items, (Items != null ? Items.Length * 2 : 16));
+        // Doubles the capacity, or starts at 16 when there is no array or an empty one.
+        Array.Resize<T>(ref Items, (Items != null && Items.Length != 0 ? Items.Length * 2 : 16));
       }
       Items[Count++] = item;
     }
@@ -76,7 +75,7 @@ namespace Cobalt
       }
       if (Items == null || Count == Items.Length)
       {
-        Array.Resize<T>(ref Items, (Items != null ? Items.Length * 2 : 16));
+        Array.Resize<T>(ref Items, (Items != null && Items.Length != 0 ? Items.Length * 2 : 16));
       }
       if (index != Count)
       {

@@ -1,4 +1,7 @@
 using System;
+using System.Reflection;
+using Cobalt.Data;
+using Cobalt.Render;
 using Xunit;
 
 namespace PopBugs.Tests
@@ -57,6 +60,28 @@ namespace PopBugs.Tests
                 Check(h, "t:string('ABAB') t:clipSize(-1, -1) t:vAlign(ui.near) t:revealFraction(0.625)", "24 10 0 0", "64 18 x 100..116 y 100..108");
                 // The space the line broke at is no glyph: 0.6 of 4 glyphs shows three.
                 Check(h, "t:string('AB AB') t:clipSize(20, -1) t:revealFraction(0.6)", "12 20 0 0", "64 18 x 100..110 y 100..118");
+            }
+        }
+
+        [Fact]
+        public void AGlyphScaledByGlyphScaleStaysCentredOnItsCell()
+        {
+            using (var h = Text(""))
+            {
+                var resources = (ResourceManager)typeof(GameState).GetField("resManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(h.Game);
+                var layout = new TextLayout { Font = (Font)resources.Find("ui/font").GetResource(), FontSize = 10 };
+                layout.LayoutLines(new byte[] { (byte)'A' }, 0, 1, new Cobalt.Rectangle(0, 0, 100, 100));
+                Func<float, string> glyph = scale =>
+                {
+                    layout.GlyphScale = scale;
+                    layout.BeginGlyphLayout();
+                    Assert.True(layout.LayoutNextGlyph(out TextLayout.Glyph g));
+                    var r = g.DestRect;
+                    return $"{r.Width}x{r.Height} centre {r.X + r.Width / 2},{r.Y + r.Height / 2}";
+                };
+                // The 4x8 glyph doubles to 8x16 around the same centre.
+                Assert.Equal("4x8 centre 2,4", glyph(1));
+                Assert.Equal("8x16 centre 2,4", glyph(2));
             }
         }
     }

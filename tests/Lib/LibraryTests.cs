@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PopBugs.Tests
 {
-    /// <summary>The JSON serializer and FileSystem's mount rules, as a C# caller uses them.</summary>
+    /// <summary>The JSON serializer, FileSystem's mount rules and SList, as a C# caller uses them.</summary>
     public class LibraryTests
     {
         static string Save(JsonStrcuturedValue v)
@@ -38,6 +38,17 @@ namespace PopBugs.Tests
         {
             foreach (var doc in new[] { "5", "\"s\"", "null", "{} x", "[1,]", "{\"a\":1,}", "[01]", "[1.]", "[tru]", "[\"\t\"]" })
                 Assert.ThrowsAny<FormatException>(() => JsonSerializer.Load(new StringReader(doc)));
+        }
+
+        [Fact]
+        public void AnSListMadeWithNoCapacityGrowsOnAddAndInsert()
+        {
+            var list = new Cobalt.SList<int>(0);
+            list.Add(2);
+            var front = new Cobalt.SList<int>(0);
+            front.Insert(0, 1);
+            Assert.Equal(new[] { 2 }, list);
+            Assert.Equal(new[] { 1 }, front);
         }
 
         [Fact]

@@ -624,11 +624,18 @@ namespace Cobalt.Render
 				this.skeleton = skel;
 				this.pose = pose;
 
+				// An empty dirty range: min above max makes the restore loops do nothing.
+				this.minDirtyDrawOrderEntry = Int32.MaxValue;
+				this.maxDirtyDrawOrderEntry = Int32.MinValue;
+
 				if (anim != null)
 				{
 					this.currentAnim = anim.Value;
 					this.LoadInitialAnimationState();
 					this.LerpKeys();
+
+					this.pose.boneStateDirty = true;
+					this.pose.slotStateDirty = true;
 				}
 				else
 				{
@@ -638,10 +645,6 @@ namespace Cobalt.Render
 						length = Math.Max(length, a.NumTimelines);
 					this.keyPairs = new TimelineKeyPair[length];
 				}
-
-				// An empty dirty range: min above max makes the restore loops do nothing.
-				this.minDirtyDrawOrderEntry = Int32.MaxValue;
-				this.maxDirtyDrawOrderEntry = Int32.MinValue;
 			}
 
 			/// <summary>

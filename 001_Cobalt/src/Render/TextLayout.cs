@@ -826,7 +826,7 @@ namespace Cobalt.Render
 					// GlyphScale 2 give -0.5, moving X left by half the source width.
 					float val = lineScale * (1.0f - GlyphScale) * 0.5f;
 					ret.DestRect.X += metric.SrcRect.Width * val;
-					ret.DestRect.Y -= metric.SrcRect.Height * val;
+					ret.DestRect.Y += metric.SrcRect.Height * val;
 				}
 			}
 			ret.Color = formatStack.Color;
