@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using Cobalt.Audio;
 using Cobalt.Data;
 using Cobalt.Render;
@@ -239,6 +241,64 @@ namespace PopBugs.Tests
                 h.Frames(40);
                 Assert.Equal(new[] { "true", "loading false", "again false", "later true" }, h.Calls);
                 Assert.Equal(new byte[] { 1, 2, 3 }, Find<Blob>(h, "x/blob").Buffer);
+            }
+        }
+
+        [Fact]
+        public void APreloadTakenAgainBeforeACancelRunsLetsTheLoadFinish()
+        {
+            using (var h = Registered(@"
+                local n, p, q = 0
+                ui.onTick = function()
+                    n = n + 1
+                    if n == 1 then p = data.preload('x/blob') end
+                    if n == 5 then p:close() q = data.preload('x/blob') end
+                    if n == 40 then record(tostring(q:isLoaded()), tostring(q:waitUntilLoaded())) end
+                end"))
+            {
+                h.Frames(40);
+                Assert.Equal(new[] { "true", "true true" }, h.Calls);
+            }
+        }
+
+        [Fact]
+        public void APackWithoutResourcesLoads()
+        {
+            using (var h = new GameHarness("game.lua", "data.registerPack('e.pack', 'e/') record(tostring(data.preloadPack('e.pack'):waitUntilLoaded()))"))
+            {
+                h.WriteData("e.pack", new PackWriter().Build());
+                h.Start();
+                Assert.Equal(new[] { "true" }, h.Calls);
+            }
+        }
+
+        [Fact]
+        public void AZlibPatchUnpacksItsRegularFilesFromWhereTheCompressedPartEnds()
+        {
+            // Header, then the special files as one zlib stream of the length at offset 48, then the regular files.
+            Func<string, string, byte[]> entry = (path, text) =>
+            {
+                byte[] p = Encoding.UTF8.GetBytes(path), d = Encoding.UTF8.GetBytes(text);
+                return BitConverter.GetBytes(d.Length).Concat(BitConverter.GetBytes(p.Length)).Concat(p).Concat(d).ToArray();
+            };
+            var zlib = new MemoryStream();
+            using (var z = new ZLibStream(zlib, CompressionLevel.Optimal, true)) z.Write(entry("a.txt", "alpha"));
+            var patch = new MemoryStream();
+            var w = new BinaryWriter(patch);
+            w.Write(PatchFile.Magic); w.Write(PatchFile.Version); w.Write(new byte[20]);
+            w.Write(PackWriter.Zlib); w.Write(1); w.Write(1); w.Write(0L); w.Write(zlib.Length);
+            w.Write(zlib.ToArray()); w.Write(entry("sub/b.txt", "beta"));
+            patch.Position = 0;
+            string dir = Path.Combine(Path.GetTempPath(), "patch-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                PatchFile.Unpack(patch, dir);
+                Assert.Equal("alpha", File.ReadAllText(Path.Combine(dir, "a.txt")));
+                Assert.Equal("beta", File.ReadAllText(Path.Combine(dir, "sub", "b.txt")));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
             }
         }
 

@@ -21,6 +21,7 @@ namespace PopBugs.Tests
                     record(u.name, u.n, u.zero, u.one, u.neg, u.yes, u.no, '[' .. u.empty .. ']', u.nested.deep.s, u[7], u.nested.a[1])
                     record(u.nested.a == u.nested.b, u.self == u)
                     record(data.saveData('~/save/hi.dat', { 'hi' }), data.loadData('~/save/none.dat'))
+                    record(data.saveData('~/save/hi.dat', { print }), data.loadData('~/save/hi.dat')[1])
                     record(data.saveData('p.dat', t), data.saveData('~/save/f.dat', { print }), data.saveData('~/save/r.dat', { rng.cng1(1) }))").Start())
             {
                 Assert.Equal(new[]
@@ -29,6 +30,7 @@ namespace PopBugs.Tests
                     "bug 2.5 0 1 -3 true false [] bug seven x",
                     "true true",
                     "true nil",
+                    "nil hi",
                     "nil nil nil",
                 }, h.Calls);
                 // §5.10: magic, version, objects (table, string "hi"), the table's pairs, the root reference.

@@ -165,9 +165,12 @@ namespace Cobalt.Data
 
 			try
 			{
+				// Serialized first, so a value that can't be saved leaves the old file as it was.
+				var data = new MemoryStream();
+				LuaValueSerializer.WriteValue(val, data);
 				using (var f = fs.Open(fileName.ToString(), System.IO.FileAccess.Write, System.IO.FileMode.Create, FileFlags.None))
 				{
-					LuaValueSerializer.WriteValue(val, f);
+					data.WriteTo(f);
 				}
 			}
 			catch

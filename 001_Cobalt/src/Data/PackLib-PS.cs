@@ -360,7 +360,7 @@ namespace Cobalt.Data {
          if (loadBuffer.Length < loadBufferSize)
             loadBuffer = new byte[loadBufferSize];
          this.packHash = header.Hash;
-         this.stage = skipping ? LoadStage.LoadResources : LoadStage.ConstructResources;
+         this.stage = skipping ? (numResources == 0 ? LoadStage.Finalize : LoadStage.LoadResources) : LoadStage.ConstructResources;
          this.stageProgress = 0;
       }
 
@@ -372,7 +372,7 @@ namespace Cobalt.Data {
                 resInfoHeaders, i * ResourceHeader.Length, resInfos[i].DataSize);
             targetPack.resources[i] = loader.ConstructResource(info);
          }
-         this.stage = LoadStage.LoadResources;
+         this.stage = numResources == 0 ? LoadStage.Finalize : LoadStage.LoadResources;
          this.stageProgress = 0;
       }
 

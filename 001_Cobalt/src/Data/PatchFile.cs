@@ -114,9 +114,18 @@ namespace Cobalt.Data
 					throw new InvalidDataException("Invalid encoding.");
 			}
 
-			UnpackFiles(decoder, buf, numFilesSpecial, outDir);
+			try
+			{
+				UnpackFiles(decoder, buf, numFilesSpecial, outDir);
+			}
+			finally
+			{
+				if (decoder != patchStream)
+					decoder.Close();
+			}
+			// The decoder reads ahead; the regular files start where the compressed part ends.
 			if (decoder != patchStream)
-				decoder.Close();
+				patchStream.Position = 56 + compSize;
 			UnpackFiles(patchStream, buf, numFilesRegular, outDir);
 		}
 
@@ -141,7 +150,7 @@ namespace Cobalt.Data
 					throw new EndOfStreamException();
 				string path = Encoding.UTF8.GetString(readBuf, 0, pathLength);
 
-				string outPath = Path.Combine(outDir, path);
+				string outPath = Path.Combine(baseDir, path);
 				if (!Path.GetFullPath(outPath).StartsWith(baseDir, StringComparison.Ordinal))
 					throw new InvalidDataException("Invalid file path.");
 				FileSystem.CreateDirectory(Path.GetDirectoryName(outPath));

@@ -56,8 +56,8 @@ namespace Cobalt.Data
 			}
 
 			/// <summary>
-			/// The 0-to-1 transition queues a load, or cancels a pending unload, while holding the
-			/// pack lock.
+			/// The 0-to-1 transition queues a load, or cancels a pending unload or load cancel, while
+			/// holding the pack lock.
 			/// </summary>
 			public void AddRef()
 			{
@@ -353,11 +353,18 @@ namespace Cobalt.Data
 				var node = resTable[hash];
 				while (node != null)
 				{
-					// Full names must be unique across all registered packs; the check runs before
-					// linking, so an earlier collision in the same pack has already linked some
-					// resources.
+					// Full names must be unique across all registered packs; on a collision the
+					// resources this pack has linked so far, which head their chains, are unlinked.
 					if (node.Name == resource.Name)
+					{
+						foreach (var linked in pack.Resources)
+						{
+							Int32 linkedHash = (linked.Name.GetHashCode() & 0x7FFFFFFF) % resTable.Length;
+							while (resTable[linkedHash] != null && resTable[linkedHash].Pack == pack)
+								resTable[linkedHash] = resTable[linkedHash].Next;
+						}
 						throw new InvalidOperationException("Resource name collision: " + resource.Name.ToString());
+					}
 					node = node.Next;
 				}
 
@@ -444,6 +451,9 @@ namespace Cobalt.Data
 					RemoveFromLoadChainCore(ref unloadChain, pack);
 				}
 				pack.State = PackState.Loaded;
+				break;
+			case PackState.CancellingLoad:
+				pack.State = PackState.Loading;
 				break;
 			}
 		}
