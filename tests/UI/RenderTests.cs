@@ -53,6 +53,25 @@ namespace PopBugs.Tests
         }
 
         [Fact]
+        public void AnImageWithASpriteItsSetLacksAndATextGivenAnotherFontHoldNeitherPack()
+        {
+            // The image finds no "nosuch" in a/atlas and the text moves from b/font to c/font, all
+            // three loaded: a and b, no longer held, unload over the next two frames.
+            using (var h = new GameHarness("game.lua", @"
+                    local function preload(n) local p = data.preload(n) p:waitUntilLoaded() p:close() end
+                    for _, p in ipairs({ 'a', 'b', 'c' }) do data.registerPack(p .. '.pack', p .. '/') end
+                    img = ui.image() img:sprite('nosuch', 'a/atlas')
+                    t = ui.text() t:font('b/font') preload('b/font') t:font('c/font') preload('c/font')"))
+            {
+                foreach (var p in new[] { "a", "b", "c" })
+                    h.WriteData(p + ".pack", AnimData.Pack());
+                h.Start().Frames(2);
+                h.RunOuter("for _, n in ipairs({ 'a/atlas', 'b/font', 'c/font' }) do record(n, data.preload(n):isLoaded()) end");
+                Assert.Equal(new[] { "a/atlas false", "b/font false", "c/font true" }, h.Calls);
+            }
+        }
+
+        [Fact]
         public void TextAndSpritesBeyondOneBatchAreDrawnWhole()
         {
             // A batch holds 1024 quads: a text of 1100 glyphs, and an image whose sprite has one

@@ -75,6 +75,7 @@ namespace Cobalt.UI {
 
 		public void ResetAnimationState() {
 			idleAnimation = new LString();
+			idleAnimationLength = null;
 			idleStartTime = Time.Zero;
 			animQueue.Clear();
 			clock.Pause();
@@ -297,6 +298,7 @@ namespace Cobalt.UI {
 			// If either the handle or the set is null the flip book ends up with no source.
 			if (spriteSetHandle == null || source == null) {
 				ReleaseSpriteRes();
+				Source = null;
 				return;
 			}
 

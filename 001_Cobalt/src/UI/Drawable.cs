@@ -246,6 +246,7 @@ namespace Cobalt.UI {
 			// same one.
 			if (sprite == null) {
 				ReleaseSpriteRes();
+				this.sprite = null;
 				return;
 			}
 
@@ -290,9 +291,11 @@ namespace Cobalt.UI {
 			if (l.StackTop != 3) throw new ArgumentException("sprite expects three arguments");
 
 			var sourceRef = LocateSprite(self, (LString)l[2], l[3]);
-			// The image takes over the located handle. When no sprite is found the handle is not
-			// passed on here.
+			// The image takes over the located handle. When no sprite is found the image does not
+			// keep it, so it is closed here.
 			self.SetSprite(sourceRef.Source.Handle, sourceRef.Value);
+			if (sourceRef.Value == null && sourceRef.Source.Handle != null)
+				sourceRef.ReleaseReference();
 
 			if (sourceRef.Value != null) {
 				var size = sourceRef.Value.Size;

@@ -75,7 +75,7 @@ namespace Cobalt.UI
 
 				return null;
 			}
-			set { font = value; }
+			set { ReleaseFontRes(); font = value; }
 		}
 		/// <summary>
 		/// The old handle is only closed when a different object is assigned.
@@ -164,7 +164,7 @@ namespace Cobalt.UI
 
 			ResourceManager resMan = self.Context.ResourceManager;
 
-			self.font = resMan != null ? resMan.Find(fontName) : null;
+			self.SetFont(resMan != null ? resMan.Find(fontName) : null);
 
 			return 0;
 		}
