@@ -55,19 +55,19 @@ namespace PopBugs.Tests
         [Fact]
         public void AnImageWithASpriteItsSetLacksAndATextGivenAnotherFontHoldNeitherPack()
         {
-            // The image finds no "nosuch" in a/atlas and the text moves from b/font to c/font, all
-            // three loaded: a and b, no longer held, unload over the next two frames.
+            // The image finds no "nosuch" in a/atlas, nor the skeleton in d/atlas, and the text moves from
+            // b/font to c/font, all four loaded: a, b and d, no longer held, unload over the next three frames.
             using (var h = new GameHarness("game.lua", @"
                     local function preload(n) local p = data.preload(n) p:waitUntilLoaded() p:close() end
-                    for _, p in ipairs({ 'a', 'b', 'c' }) do data.registerPack(p .. '.pack', p .. '/') end
-                    img = ui.image() img:sprite('nosuch', 'a/atlas')
+                    for _, p in ipairs({ 'a', 'b', 'c', 'd' }) do data.registerPack(p .. '.pack', p .. '/') end
+                    img = ui.image() img:sprite('nosuch', 'a/atlas') s = ui.skelAnim() s:source('nosuch', 'd/atlas')
                     t = ui.text() t:font('b/font') preload('b/font') t:font('c/font') preload('c/font')"))
             {
-                foreach (var p in new[] { "a", "b", "c" })
+                foreach (var p in new[] { "a", "b", "c", "d" })
                     h.WriteData(p + ".pack", AnimData.Pack());
-                h.Start().Frames(2);
-                h.RunOuter("for _, n in ipairs({ 'a/atlas', 'b/font', 'c/font' }) do record(n, data.preload(n):isLoaded()) end");
-                Assert.Equal(new[] { "a/atlas false", "b/font false", "c/font true" }, h.Calls);
+                h.Start().Frames(3);
+                h.RunOuter("for _, n in ipairs({ 'a/atlas', 'b/font', 'c/font', 'd/atlas' }) do record(n, data.preload(n):isLoaded()) end");
+                Assert.Equal(new[] { "a/atlas false", "b/font false", "c/font true", "d/atlas false" }, h.Calls);
             }
         }
 

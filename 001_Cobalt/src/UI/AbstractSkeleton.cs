@@ -392,6 +392,9 @@ namespace Cobalt.UI
 
 			var info = Drawable.LocateSkelAnim(self, (LString) l[2], l[3]);
 			self.SetSource(info.Source.Handle, info.Source.Value, info.Value);
+			// A skeleton that is not found leaves the handle untaken, so it is closed here.
+			if (info.Value == null && info.Source.Handle != null)
+				info.ReleaseReference();
 
 			return 0;
 		}
