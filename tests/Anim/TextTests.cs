@@ -1,6 +1,4 @@
 using System;
-using System.Reflection;
-using Cobalt.Data;
 using Cobalt.Render;
 using Xunit;
 
@@ -68,8 +66,7 @@ namespace PopBugs.Tests
         {
             using (var h = Text(""))
             {
-                var resources = (ResourceManager)typeof(GameState).GetField("resManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(h.Game);
-                var layout = new TextLayout { Font = (Font)resources.Find("ui/font").GetResource(), FontSize = 10 };
+                var layout = new TextLayout { Font = PackTests.Find<Font>(h, "ui/font"), FontSize = 10 };
                 layout.LayoutLines(new byte[] { (byte)'A' }, 0, 1, new Cobalt.Rectangle(0, 0, 100, 100));
                 Func<float, string> glyph = scale =>
                 {

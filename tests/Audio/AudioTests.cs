@@ -139,8 +139,7 @@ namespace PopBugs.Tests
             {
                 h.WriteData("snd.pack", SoundPack());
                 h.Start();
-                var resManager = (Cobalt.Data.ResourceManager)typeof(GameState).GetField("resManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(h.Game);
-                var clip = (AudioClip)resManager.Find("ui/snd").GetResource();
+                var clip = PackTests.Find<AudioClip>(h, "ui/snd");
                 var first = Device(h).CreatePlayer(clip);
                 ClipPlayer copy = first, other = first; // copies hold no reference of their own
                 first.Release();

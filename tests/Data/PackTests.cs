@@ -39,7 +39,7 @@ namespace PopBugs.Tests
             return (T)typeof(GameState).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(h.Game);
         }
 
-        static T Find<T>(GameHarness h, string name) where T : Resource
+        internal static T Find<T>(GameHarness h, string name) where T : Resource
         {
             return (T)Field<ResourceManager>(h, "resManager").Find(name).GetResource();
         }
