@@ -361,7 +361,7 @@ namespace Cobalt.UI
 						return;
 
 					Thread ct = this.Context.scriptThread;
-					ct.SetStack((LString) param0Value.AsString(), (Value) delay.TotalSeconds);
+					ct.SetStack((LString) param0Value.AsString(), delay.TotalSeconds);
 					RunCallback(ScriptHelpers.Name_OnPlaySoundEvent, 2, 0, ct);
 					break;
 					
@@ -404,7 +404,7 @@ namespace Cobalt.UI
 			AbstractSkeleton	self	= (AbstractSkeleton) (Table) l[1];
 			Group newChild = self.InterjectGroupOnSlot((LString)l[2]);
 
-			return l.SetReturnValues((Table) newChild);
+			return l.SetReturnValues(newChild);
 		}
 		
 		private static int Script_RemapSprite(Thread l)
@@ -434,7 +434,7 @@ namespace Cobalt.UI
 				cullParts = self.EnablePieceCulling;
 			}
 
-			return l.SetReturnValues((Value) cullParts);
+			return l.SetReturnValues(cullParts);
 		}
 
 

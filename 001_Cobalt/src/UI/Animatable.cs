@@ -258,7 +258,7 @@ namespace Cobalt.UI {
 				playOffset = self.IdlePlayTimeOffset;
 			}
 
-			return l.SetReturnValues((double)playOffset.TotalSeconds);
+			return l.SetReturnValues(playOffset.TotalSeconds);
 		}
 
 		struct AnimEntry {

@@ -711,7 +711,7 @@ namespace Cobalt.UI
 				localPoint = ctx.localPoint;
 
 				var invChildTransform = childTransform.Inverse();
-				ctx.localPoint = (PointF) invChildTransform.MulPoint(ctx.screenPoint);
+				ctx.localPoint = invChildTransform.MulPoint(ctx.screenPoint);
 			}
 
 			// check children first
@@ -1185,7 +1185,7 @@ namespace Cobalt.UI
 				// An interjected group draws the parent skeleton's slots from PrevSlotIndex to
 				// SlotIndex in the parent's space, then switches back to its own transform for its
 				// children.
-				var parent = (AbstractSkeleton) (Item) interject.Parent;
+				var parent = (AbstractSkeleton) interject.Parent;
 				var parentSkel = parent as Skeleton;
 				if (parentSkel == null || parentSkel.hasAnimation)
 				{
@@ -1422,7 +1422,7 @@ namespace Cobalt.UI
 				var font = this.textLayout.Font;
 				for (int i = 0; i < text.layers.Count; i++)
 				{
-					var layerDef = (Text.LayerDef) text.layers.Items[i];
+					var layerDef = text.layers.Items[i];
 					if (layerDef.LayerIndex < 0 || layerDef.LayerIndex >= font.NumLayers)
 						continue;
 					RenderTextLayer(layerDef.LayerIndex,
@@ -1493,7 +1493,7 @@ namespace Cobalt.UI
 				{
 					// draw glyph
 					batch.Texture = glyph.Sheet;
-					batch.DrawRect(glyph.DestRect, (RectangleF) glyph.SheetRect, cl);
+					batch.DrawRect(glyph.DestRect, glyph.SheetRect, cl);
 				}
 			}
 		}

@@ -242,7 +242,7 @@ namespace Cobalt.UI
 			LString animName   = (LString) l[2];
 
 			TimeSpan time = self.GetAnimLength(animName);
-			return l.SetReturnValues((Value) time.TotalSeconds);
+			return l.SetReturnValues(time.TotalSeconds);
 		}
 
 		private static int Script_PlaySpeed(Thread l)
@@ -253,7 +253,7 @@ namespace Cobalt.UI
 
 			if (l.StackTop >= 3)
 			{
-				speed = (float) (float) l[3];
+				speed = (float) l[3];
 				self.SetPlaySpeed(animName, speed);
 			}
 			else
@@ -261,7 +261,7 @@ namespace Cobalt.UI
 				speed = self.GetPlaySpeed(animName);
 			}
 			
-			return l.SetReturnValues((Value) speed);
+			return l.SetReturnValues(speed);
 		}
 		
 		private static int Script_PlaybackTime(Thread l)
@@ -280,7 +280,7 @@ namespace Cobalt.UI
 				time = self.GetPlaybackTime(animName);
 			}
 			
-			return l.SetReturnValues((Value) time.TotalSeconds);
+			return l.SetReturnValues(time.TotalSeconds);
 		}
 		
 		private static int Script_AnimNames(Thread l)

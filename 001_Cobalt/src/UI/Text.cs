@@ -203,7 +203,7 @@ namespace Cobalt.UI
 
 			if (l.StackTop >= 2)
 			{
-				size = (float) (float) l[2];
+				size = (float) l[2];
 				self.TextSize = size;
 			}
 			else
@@ -211,7 +211,7 @@ namespace Cobalt.UI
 				size = self.TextSize;
 			}
 
-			return l.SetStack((Value) size);
+			return l.SetStack(size);
 		}
 		
 		private static int Script_ClipSize(Thread l)
@@ -231,7 +231,7 @@ namespace Cobalt.UI
 				size = self.ClipSize;
 			}
 			
-			return l.SetStack((Value) size.Width, (Value) size.Height);
+			return l.SetStack(size.Width, size.Height);
 		}
 		
 		private static int Script_HAlign(Thread l)
@@ -249,7 +249,7 @@ namespace Cobalt.UI
 				align = self.HorizontalAlignment;
 			}
 
-			return l.SetStack((Value) (int) align);
+			return l.SetStack((int) align);
 		}
 		
 		private static int Script_VAlign(Thread l)
@@ -267,7 +267,7 @@ namespace Cobalt.UI
 				align = self.VerticalAlignment;
 			}
 
-			return l.SetStack((Value) (int) align);
+			return l.SetStack((int) align);
 		}
 
 		private static int Script_RevealFraction(Thread l)
@@ -277,7 +277,7 @@ namespace Cobalt.UI
 			
 			if (l.StackTop >= 2)
 			{
-				val = (float) (float) l[2];
+				val = (float) l[2];
 				self.RevealFraction = val;
 			}
 			else
@@ -285,7 +285,7 @@ namespace Cobalt.UI
 				val = self.RevealFraction;
 			}
 
-			return l.SetStack((Value) val);
+			return l.SetStack(val);
 		}
 		
 		private static int Script_Measure(Thread l)
@@ -294,8 +294,8 @@ namespace Cobalt.UI
 
 			// Returns width and height first, then the X and Y origin.
 			RectangleF rect = self.Context.MeasureText(self);
-			return l.SetStack((Value) rect.Width, (Value) rect.Height,
-							  (Value) rect.X, (Value) rect.Y);
+			return l.SetStack(rect.Width, rect.Height,
+							  rect.X, rect.Y);
 		}
 
 		#endregion
