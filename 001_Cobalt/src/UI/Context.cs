@@ -463,9 +463,7 @@ namespace Cobalt.UI
 
 			var meta = (Table) l[1];
 			var baseMeta = (Table) l[2];
-			var combinedMt = MethodTableToMetatable(meta, baseMeta);
-
-			return l.SetStack(combinedMt);
+			return l.SetStack(MethodTableToMetatable(meta, baseMeta));
 		}
 
 		int Script_Now(Henchmen.Lua.Thread l)
@@ -553,8 +551,7 @@ namespace Cobalt.UI
 		{
 			var soundName = (LString) l[1];
 
-			var player = CreateSoundPlayer(soundName);
-			return l.SetReturnValues(player);
+			return l.SetReturnValues(CreateSoundPlayer(soundName));
 		}
 
 		int Script_LoadMenu(Henchmen.Lua.Thread l)
@@ -569,8 +566,7 @@ namespace Cobalt.UI
 			if (handle == null)
 				return l.SetNilReturnValue();
 
-			var menu = Menu.Load(this, handle);
-			return l.SetReturnValues(menu);
+			return l.SetReturnValues(Menu.Load(this, handle));
 		}
 
 		int Script_LoadMenuFromFile(Henchmen.Lua.Thread l)
@@ -1810,8 +1806,7 @@ namespace Cobalt.UI
 				return null;
 
 			var player = AudioDevice.CreatePlayer(handle);
-			var playerObj = new SoundPlayer(player) { Metatable = this.mtSoundPlayer };
-			return playerObj;
+			return new SoundPlayer(player) { Metatable = this.mtSoundPlayer };
 		}
 		#endregion
 	}
