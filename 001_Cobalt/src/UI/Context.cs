@@ -714,13 +714,13 @@ namespace Cobalt.UI
 			if (item.HasChildren)
 			{
 				// check if clipgroup
-				bool hadScissor = false;
+				bool isOutsideClip = false;
 				var group = item as ClipGroup;
 				if (group != null)
-					hadScissor = !group.ClipRect.Contains(ctx.localPoint);
+					isOutsideClip = !group.ClipRect.Contains(ctx.localPoint);
 
 				// check children
-				if (!hadScissor)
+				if (!isOutsideClip)
 				{
 					for (int i = 0; ; i++)
 					{
@@ -1040,11 +1040,11 @@ namespace Cobalt.UI
 					// is pushed or popped.
 					if (clip.Width > 0 && clip.Height > 0)
 					{
-						var global = rs.Transform.MulPoint(clip.TopLeft);
-						var global2 = rs.Transform.MulPoint(clip.BottomRight);
+						var globalTopLeft = rs.Transform.MulPoint(clip.TopLeft);
+						var globalBottomRight = rs.Transform.MulPoint(clip.BottomRight);
 						// The clip corners are mapped to screen space and rounded outward, then
 						// normalized since rotation can swap corners.
-						var globalR = Cobalt.Rectangle.FromTLBR(Point.Floor(global), Point.Ceiling(global2));
+						var globalR = Cobalt.Rectangle.FromTLBR(Point.Floor(globalTopLeft), Point.Ceiling(globalBottomRight));
 						globalR.Normalize();
 
 						if (group.DoScissor)
@@ -1403,9 +1403,9 @@ namespace Cobalt.UI
 			if (text.RevealFraction < 1)
 			{
 				var charCount = this.textLayout.GetCharacterCount();
-				float f = charCount * text.RevealFraction;
-				nReveal = (int) f;
-				revealFrac = f - nReveal;
+				float revealCount = charCount * text.RevealFraction;
+				nReveal = (int) revealCount;
+				revealFrac = revealCount - nReveal;
 			}
 
 			// do actual text rendering

@@ -58,13 +58,13 @@ namespace Cobalt.UI {
 			if (menu != null) {
 				return new SpriteSetRef { Value = menu.sprites };
 			} else {
-				var menuName = source.ToLString();
+				var resourceName = source.ToLString();
 
-				if (menuName.IsNotNil) {
+				if (resourceName.IsNotNil) {
 					var resourceMgr = self.Context.ResourceManager;
 					if (resourceMgr == null) return new SpriteSetRef();
 
-					var resRef = resourceMgr.Find(menuName);
+					var resRef = resourceMgr.Find(resourceName);
 					if (resRef == null) return new SpriteSetRef();
 
 					// The handle found here is returned to the caller, which takes ownership of it

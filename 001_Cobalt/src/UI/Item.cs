@@ -619,8 +619,8 @@ namespace Cobalt.UI
             else tint = self.Tint;
 
             // The same 0xRRGGBBAA packing is returned whichever form was used to set the tint.
-            uint tt = ((uint)tint.R << 24) | ((uint)tint.G << 16) | ((uint)tint.B << 8) | ((uint)tint.A);
-            return l.SetStack(tt);
+            uint packedTint = ((uint)tint.R << 24) | ((uint)tint.G << 16) | ((uint)tint.B << 8) | ((uint)tint.A);
+            return l.SetStack(packedTint);
         }
         private static int Script_Alpha(Thread l)
         {

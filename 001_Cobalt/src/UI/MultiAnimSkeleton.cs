@@ -38,14 +38,14 @@ namespace Cobalt.UI
 			if (animPlayers != null)
 				return;
 			
-			Skeleton2D s = SourceSkeleton;
-			if (s == null)
+			Skeleton2D skeleton = SourceSkeleton;
+			if (skeleton == null)
 				return;
 
-			animPlayers = new PlayState[s.Animations.Length];
+			animPlayers = new PlayState[skeleton.Animations.Length];
 			for (int i = 0; i < animPlayers.Length; i++)
 			{
-				animPlayers[i].AnimationName = s.Animations[i].Name;
+				animPlayers[i].AnimationName = skeleton.Animations[i].Name;
 			}
 		}
 
@@ -287,15 +287,15 @@ namespace Cobalt.UI
 		{
 			MultiAnimSkeleton self = (MultiAnimSkeleton) (Table) l[1];
 
-			Skeleton2D s = self.SourceSkeleton;
+			Skeleton2D skeleton = self.SourceSkeleton;
 			// Lua arrays are 1-based, so animation i is stored at key i+1.
-			Table names = new Table(s != null ? s.Animations.Length : 0, 0);
+			Table names = new Table(skeleton != null ? skeleton.Animations.Length : 0, 0);
 
-			if (s != null)
+			if (skeleton != null)
 			{
-				for (int i = 0; i < s.Animations.Length; i++)
+				for (int i = 0; i < skeleton.Animations.Length; i++)
 				{
-					names[i+1] = s.Animations[i].Name;
+					names[i+1] = skeleton.Animations[i].Name;
 				}
 			}
 

@@ -273,19 +273,19 @@ namespace Cobalt.UI
 		private static int Script_RevealFraction(Thread l)
 		{
 			Text self = (Text) (Table) l[1];
-			float val;
+			float fraction;
 			
 			if (l.StackTop >= 2)
 			{
-				val = (float) l[2];
-				self.RevealFraction = val;
+				fraction = (float) l[2];
+				self.RevealFraction = fraction;
 			}
 			else
 			{
-				val = self.RevealFraction;
+				fraction = self.RevealFraction;
 			}
 
-			return l.SetStack(val);
+			return l.SetStack(fraction);
 		}
 		
 		private static int Script_Measure(Thread l)
