@@ -10,7 +10,7 @@ namespace PopBugs.Tests
     /// <summary>The JSON serializer, FileSystem's mount rules and SList, as a C# caller uses them.</summary>
     public class LibraryTests
     {
-        static string Save(JsonStrcuturedValue v)
+        static string Save(JsonStructuredValue v)
         {
             var ms = new MemoryStream();
             JsonSerializer.Save(v, ms);
@@ -32,7 +32,7 @@ namespace PopBugs.Tests
 
             string written = Save(obj);
             Assert.Equal("{\"s\":\"a\\\"b\\/\u00e9\\n\",\"e\":\"\U0001F600\",\"n\":[-150,0.25,true,false,null],\"o\":{},\"l\":[]}", written);
-            Assert.Equal(written, Save((JsonStrcuturedValue)JsonSerializer.Load(new StringReader(written))));
+            Assert.Equal(written, Save((JsonStructuredValue)JsonSerializer.Load(new StringReader(written))));
         }
 
         [Fact]

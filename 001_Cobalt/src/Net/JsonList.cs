@@ -9,7 +9,7 @@ namespace Cobalt.Net
 	/// Ordered JSON array; entries may be null.
 	/// </summary>
 	public sealed class JsonList
-		: JsonStrcuturedValue,
+		: JsonStructuredValue,
 		  IList<JsonValue>
 	{
 		private List<JsonValue> values = new List<JsonValue>();

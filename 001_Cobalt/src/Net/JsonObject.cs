@@ -6,7 +6,7 @@ using System.Linq;
 namespace Cobalt.Net
 {
 	public sealed class JsonObject
-		: JsonStrcuturedValue,
+		: JsonStructuredValue,
 		  IDictionary<string, JsonValue>
 	{
 		private Dictionary<string, JsonValue> values = new Dictionary<string, JsonValue>();

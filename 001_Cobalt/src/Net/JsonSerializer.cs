@@ -433,13 +433,13 @@ namespace Cobalt.Net
 			return ch;
 		}
 
-		public static void Save(JsonStrcuturedValue value, Stream stream)
+		public static void Save(JsonStructuredValue value, Stream stream)
 		{
 			var jser = new JsonSerializer();
 			jser.Write(value, stream);
 		}
 
-		public static void Save(JsonStrcuturedValue value, string path)
+		public static void Save(JsonStructuredValue value, string path)
 		{
 			var jser = new JsonSerializer();
 			using (var fs = File.Create(path))
@@ -451,7 +451,7 @@ namespace Cobalt.Net
 		/// <summary>
 		/// Output is compact UTF-8 with no whitespace; the stream is neither flushed nor closed.
 		/// </summary>
-		public void Write(JsonStrcuturedValue value, Stream stream)
+		public void Write(JsonStructuredValue value, Stream stream)
 		{
 			if ((JsonValue)value == null)
 				throw new ArgumentNullException(nameof(value));

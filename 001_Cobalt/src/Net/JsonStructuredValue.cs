@@ -3,9 +3,9 @@ namespace Cobalt.Net
 	/// <summary>
 	/// Base for values that contain other values, lists and objects.
 	/// </summary>
-	public abstract class JsonStrcuturedValue : JsonValue
+	public abstract class JsonStructuredValue : JsonValue
 	{
-		protected JsonStrcuturedValue()
+		protected JsonStructuredValue()
 		{
 		}
 	}
