@@ -105,23 +105,23 @@ namespace Cobalt
                     Vec2 r = a.P - b.P;
                     float ab = Vec2.Dot(a.V, b.V);
                     float denom = aa * bb - ab * ab;
-                    float bd = Vec2.Dot(r, a.V);
-                    float be = Vec2.Dot(r, b.V);
+                    float ra = Vec2.Dot(r, a.V);
+                    float rb = Vec2.Dot(r, b.V);
                     // denom is zero only for parallel segments. In that case ta starts at 0 and
                     // the clamping below corrects tb.
-                    ta = Math.Abs(denom) > MathHelper.Eps ? MathHelper.Saturate((ab * be - bd * bb) / denom) : 0f;
+                    ta = Math.Abs(denom) > MathHelper.Eps ? MathHelper.Saturate((ab * rb - ra * bb) / denom) : 0f;
                     // tb is the best point on b for the chosen ta. If it falls outside [0,1], it
                     // is clamped and ta is recomputed against that endpoint.
-                    tb = (ab * ta + be) / bb;
+                    tb = (ab * ta + rb) / bb;
                     if (tb < 0)
                     {
                         tb = 0;
-                        ta = MathHelper.Saturate(-bd / aa);
+                        ta = MathHelper.Saturate(-ra / aa);
                     }
                     else if (tb > 1)
                     {
                         tb = 1;
-                        ta = MathHelper.Saturate((ab - bd) / aa);
+                        ta = MathHelper.Saturate((ab - ra) / aa);
                     }
                 }
             }
