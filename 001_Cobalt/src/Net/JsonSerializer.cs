@@ -527,11 +527,11 @@ namespace Cobalt.Net
 			stream.WriteByte((byte)'}');
 		}
 
-		private void WriteList(JsonList obj, Stream stream)
+		private void WriteList(JsonList list, Stream stream)
 		{
 			stream.WriteByte((byte)'[');
 			bool isFirst = true;
-			foreach (var v in obj)
+			foreach (var v in list)
 			{
 				if (!isFirst)
 					stream.WriteByte((byte)',');
