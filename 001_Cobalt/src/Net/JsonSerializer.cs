@@ -102,21 +102,21 @@ namespace Cobalt.Net
 					return ParseList();
 				case '"':
 					return ParseString();
-				case (int)'-':
-				case (int)'0':
-				case (int)'1':
-				case (int)'2':
-				case (int)'3':
-				case (int)'4':
-				case (int)'5':
-				case (int)'6':
-				case (int)'7':
-				case (int)'8':
-				case (int)'9':
+				case '-':
+				case '0':
+				case '1':
+				case '2':
+				case '3':
+				case '4':
+				case '5':
+				case '6':
+				case '7':
+				case '8':
+				case '9':
 					return ParseNumber();
-				case (int)'t':
-				case (int)'f':
-				case (int)'n':
+				case 't':
+				case 'f':
+				case 'n':
 					return ParseLiteral();
 				default:
 					throw new InvalidJsonException("Invalid value.");
@@ -453,7 +453,7 @@ namespace Cobalt.Net
 		/// </summary>
 		public void Write(JsonStructuredValue value, Stream stream)
 		{
-			if ((JsonValue)value == null)
+			if (value == null)
 				throw new ArgumentNullException(nameof(value));
 			if (stream == null)
 				throw new ArgumentNullException(nameof(stream));
