@@ -58,8 +58,7 @@ namespace Cobalt.Net
 				{
 					// Streams without Length or Position throw here; the content length is then
 					// simply left unset.
-					long dataLen = requestData.Length - requestData.Position;
-					req.ContentLength = dataLen;
+					req.ContentLength = requestData.Length - requestData.Position;
 				}
 				catch
 				{ }

@@ -429,8 +429,7 @@ namespace Cobalt.Net
 		/// </summary>
 		private int PeekOptChar()
 		{
-			var ch = reader_.Peek();
-			return ch;
+			return reader_.Peek();
 		}
 
 		public static void Save(JsonStructuredValue value, Stream stream)
@@ -494,8 +493,7 @@ namespace Cobalt.Net
 			if (num != null)
 			{
 				// Invariant culture keeps '.' as decimal point regardless of device locale.
-				var numStr = num.Value.ToString(CultureInfo.InvariantCulture);
-				WriteString(numStr, stream, false);
+				WriteString(num.Value.ToString(CultureInfo.InvariantCulture), stream, false);
 				return;
 			}
 
