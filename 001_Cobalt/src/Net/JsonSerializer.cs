@@ -102,21 +102,21 @@ namespace Cobalt.Net
 					return ParseList();
 				case '"':
 					return ParseString();
-				case (int)'-':
-				case (int)'0':
-				case (int)'1':
-				case (int)'2':
-				case (int)'3':
-				case (int)'4':
-				case (int)'5':
-				case (int)'6':
-				case (int)'7':
-				case (int)'8':
-				case (int)'9':
+				case '-':
+				case '0':
+				case '1':
+				case '2':
+				case '3':
+				case '4':
+				case '5':
+				case '6':
+				case '7':
+				case '8':
+				case '9':
 					return ParseNumber();
-				case (int)'t':
-				case (int)'f':
-				case (int)'n':
+				case 't':
+				case 'f':
+				case 'n':
 					return ParseLiteral();
 				default:
 					throw new InvalidJsonException("Invalid value.");
@@ -429,17 +429,16 @@ namespace Cobalt.Net
 		/// </summary>
 		private int PeekOptChar()
 		{
-			var ch = reader_.Peek();
-			return ch;
+			return reader_.Peek();
 		}
 
-		public static void Save(JsonStrcuturedValue value, Stream stream)
+		public static void Save(JsonStructuredValue value, Stream stream)
 		{
 			var jser = new JsonSerializer();
 			jser.Write(value, stream);
 		}
 
-		public static void Save(JsonStrcuturedValue value, string path)
+		public static void Save(JsonStructuredValue value, string path)
 		{
 			var jser = new JsonSerializer();
 			using (var fs = File.Create(path))
@@ -451,9 +450,9 @@ namespace Cobalt.Net
 		/// <summary>
 		/// Output is compact UTF-8 with no whitespace; the stream is neither flushed nor closed.
 		/// </summary>
-		public void Write(JsonStrcuturedValue value, Stream stream)
+		public void Write(JsonStructuredValue value, Stream stream)
 		{
-			if ((JsonValue)value == null)
+			if (value == null)
 				throw new ArgumentNullException(nameof(value));
 			if (stream == null)
 				throw new ArgumentNullException(nameof(stream));
@@ -494,8 +493,7 @@ namespace Cobalt.Net
 			if (num != null)
 			{
 				// Invariant culture keeps '.' as decimal point regardless of device locale.
-				var numStr = num.Value.ToString(CultureInfo.InvariantCulture);
-				WriteString(numStr, stream, false);
+				WriteString(num.Value.ToString(CultureInfo.InvariantCulture), stream, false);
 				return;
 			}
 
@@ -527,11 +525,11 @@ namespace Cobalt.Net
 			stream.WriteByte((byte)'}');
 		}
 
-		private void WriteList(JsonList obj, Stream stream)
+		private void WriteList(JsonList list, Stream stream)
 		{
 			stream.WriteByte((byte)'[');
 			bool isFirst = true;
-			foreach (var v in obj)
+			foreach (var v in list)
 			{
 				if (!isFirst)
 					stream.WriteByte((byte)',');
