@@ -1067,7 +1067,7 @@ namespace PopBugs.Game {
         }
         
         void MobDestroyed(Mob mob) {
-            int mobIndexA = Mobs.IndexOf(mob);
+            int mobIndex = Mobs.IndexOf(mob);
             int lastIndex = Mobs.Count - 1;
             
             // Purge all pairs of overlaps involving this object and update the
@@ -1079,7 +1079,7 @@ namespace PopBugs.Game {
             // remaining indices stay valid for the rest of the loop.
             while(i-- != 0) {
                 IdxPair pair = overlapping.Items[i];
-                if(pair.A == mobIndexA || pair.B == mobIndexA) {
+                if(pair.A == mobIndex || pair.B == mobIndex) {
                     // This element is being destroyed.
                     overlapping.RemoveAt(i);
                     
@@ -1093,10 +1093,10 @@ namespace PopBugs.Game {
                     // Update the references to the last element because they're about
                     // to change due to the compaction below.
                     if(pair.A == lastIndex) {
-                        overlapping.Items[i].A = (ushort)mobIndexA;
+                        overlapping.Items[i].A = (ushort)mobIndex;
                     }
                     if(pair.B == lastIndex) {
-                        overlapping.Items[i].B = (ushort)mobIndexA;
+                        overlapping.Items[i].B = (ushort)mobIndex;
                     }
                 }
             }
@@ -1109,7 +1109,7 @@ namespace PopBugs.Game {
             }
             
             // Destroy the mob
-            Mobs.Items[mobIndexA] = Mobs.Items[lastIndex];
+            Mobs.Items[mobIndex] = Mobs.Items[lastIndex];
             Mobs.RemoveAt(lastIndex);
             
             // Drawables attached to this mob keep their current on-screen transform and become
@@ -1219,10 +1219,10 @@ namespace PopBugs.Game {
                 Capsule[] altLcParts = body.Parts;
                 bool inRange = false;
                 for(int k = 0; k < altLcParts.Length; ++k) {
-                    Capsule captCap;
-                    Transform(ref altLcParts[k], ref orientMat, out captCap);
+                    Capsule wcPart;
+                    Transform(ref altLcParts[k], ref orientMat, out wcPart);
 
-                    if(Capsule.Intersects(ref cap, ref captCap)) {
+                    if(Capsule.Intersects(ref cap, ref wcPart)) {
                         inRange = true;
                         break;
                     }
@@ -1403,16 +1403,16 @@ namespace PopBugs.Game {
             RngFactory.SetRngMethods(globEnv);
             
             // Rename some of the library functions for convenience
-            Table math = (Table)globEnv["rng"];
+            Table lib = (Table)globEnv["rng"];
             // The RNG library is exposed only through makeRNG.
             globEnv["rng"] = Value.Nil;
-            globEnv["makeRNG"] = math["well512"];
+            globEnv["makeRNG"] = lib["well512"];
             
-            math = (Table)globEnv["math"];
+            lib = (Table)globEnv["math"];
             // The global random functions of the math library are removed. Scripts must use an RNG
             // object from makeRNG.
-            math[MathLib.Name_Random] = Value.Nil;
-            math[MathLib.Name_RandSeed] = Value.Nil;
+            lib[MathLib.Name_Random] = Value.Nil;
+            lib[MathLib.Name_RandSeed] = Value.Nil;
         }
         
         int Script_Exec(Thread l) {
@@ -1719,13 +1719,13 @@ namespace PopBugs.Game {
             Mob mob = (Mob)(Table)l[1];
             if(l.StackTop >= 2) {
                 uint colRgba = (uint)l[2];
-                Rgba colEx;
+                Rgba color;
                 // The colour is packed as 0xRRGGBBAA, so red is in the top byte.
-                colEx.R = (byte)(colRgba >> 24);
-                colEx.G = (byte)(colRgba >> 16);
-                colEx.B = (byte)(colRgba >> 8);
-                colEx.A = (byte)(colRgba >> 0);
-                mob.DebugColor = colEx;
+                color.R = (byte)(colRgba >> 24);
+                color.G = (byte)(colRgba >> 16);
+                color.B = (byte)(colRgba >> 8);
+                color.A = (byte)(colRgba >> 0);
+                mob.DebugColor = color;
             }
             Rgba col = mob.DebugColor;
             return l.SetStack(((uint)col.R << 24) + ((uint)col.G << 16) +
@@ -2246,38 +2246,38 @@ namespace PopBugs.Game {
                 if(!item.IsAlive) {
                     continue;
                 }
-                var item2 = item as SkeletonDrawable;
-                if(item2 != null) {
-                    DrawSkeleton(item2);
+                var skel = item as SkeletonDrawable;
+                if(skel != null) {
+                    DrawSkeleton(skel);
                     continue;
                 }
-                var item3 = item as SpriteDrawable;
-                if(item3 != null) {
-                    DrawSprite(item3);
+                var spr = item as SpriteDrawable;
+                if(spr != null) {
+                    DrawSprite(spr);
                     continue;
                 }
-                var item4 = item as AnimatedFullscreenQuadDrawable;
-                if(item4 != null) {
-                    DrawAnimatedFullscreenQuad(item4);
+                var animFsQuad = item as AnimatedFullscreenQuadDrawable;
+                if(animFsQuad != null) {
+                    DrawAnimatedFullscreenQuad(animFsQuad);
                     continue;
                 }
-                var item5 = item as FullScreenQuadDrawable;
-                if(item5 != null) {
-                    DrawFullscreenQuad(item5);
+                var fsQuad = item as FullScreenQuadDrawable;
+                if(fsQuad != null) {
+                    DrawFullscreenQuad(fsQuad);
                     continue;
                 }
             }
             
             // Remove the dead items
-            int i2 = drawables.Count;
+            int index = drawables.Count;
             // Dead items are removed back to front so the indices of entries not yet visited stay
             // valid.
-            while(i2-- != 0) {
-                var item = drawables.Items[i2];
+            while(index-- != 0) {
+                var item = drawables.Items[index];
                 if(item.IsAlive) {
                     continue;
                 }
-                drawables.RemoveAt(i2);
+                drawables.RemoveAt(index);
                 // The item is removed before its callback runs, so onDestroy never sees itself in
                 // the list.
                 item.OnDestroy(script);
@@ -2458,13 +2458,13 @@ namespace PopBugs.Game {
         }
         
         void GetDrawableRenderMatrix(Drawable obj, out Matrix3x3A mtx) {
-            float sinCos0, sinCos1;
-            MathHelper.FastSinCos(MathHelper.FastFixAngle(obj.Rotation), out sinCos0, out sinCos1);
-            mtx.M11 = obj.Scale * sinCos1;
-            mtx.M12 = -obj.Scale * sinCos0;
+            float sin, cos;
+            MathHelper.FastSinCos(MathHelper.FastFixAngle(obj.Rotation), out sin, out cos);
+            mtx.M11 = obj.Scale * cos;
+            mtx.M12 = -obj.Scale * sin;
             mtx.M13 = obj.Offset.X;
-            mtx.M21 = obj.Scale * sinCos0;
-            mtx.M22 = obj.Scale * sinCos1;
+            mtx.M21 = obj.Scale * sin;
+            mtx.M22 = obj.Scale * cos;
             mtx.M23 = obj.Offset.Y;
             if(obj.Attachment != null) {
                 Matrix3x3A altMat;
@@ -2485,15 +2485,15 @@ namespace PopBugs.Game {
         void GetMobRenderMatrix(Mob mob, out Matrix3x3A mtx) {
             // Position is extrapolated by velocity over the time since the last step, which
             // smooths movement between 15 Hz updates.
-            Vec2 jitteredPosition = mob.Position + mob.Velocity * secondsSinceLastUpdate;
-            float sinCos0, sinCos1;
-            MathHelper.FastSinCos(MathHelper.FastFixAngle(mob.Orientation), out sinCos0, out sinCos1);
-            mtx.M11 = -sinCos1;
-            mtx.M12 = sinCos0;
-            mtx.M13 = jitteredPosition.X;
-            mtx.M21 = -sinCos0;
-            mtx.M22 = -sinCos1;
-            mtx.M23 = jitteredPosition.Y;
+            Vec2 extrapolatedPosition = mob.Position + mob.Velocity * secondsSinceLastUpdate;
+            float sin, cos;
+            MathHelper.FastSinCos(MathHelper.FastFixAngle(mob.Orientation), out sin, out cos);
+            mtx.M11 = -cos;
+            mtx.M12 = sin;
+            mtx.M13 = extrapolatedPosition.X;
+            mtx.M21 = -sin;
+            mtx.M22 = -cos;
+            mtx.M23 = extrapolatedPosition.Y;
         }
         
         void GetRenderMatrix(object obj, out Matrix3x3A mtx) {
