@@ -257,7 +257,7 @@ namespace PopBugs.Game {
             
             public Time ClockTime {
                 get {
-                    return (Time)Time.Zero + clock.Elapsed;
+                    return Time.Zero + clock.Elapsed;
                 }
             }
             
@@ -687,7 +687,7 @@ namespace PopBugs.Game {
             Function.Optimize(luaGameInit);
             // The field size depends on screen rotation. It is set before the script runs so the
             // draw table can report it.
-            gameFieldSize = (SizeF)RenderSize;
+            gameFieldSize = RenderSize;
             if(ScreenRotation == Cobalt.UI.ScreenRotation.Rotate90) {
                 gameFieldSize = new SizeF(gameFieldSize.Height, gameFieldSize.Width);
             }
@@ -1552,7 +1552,7 @@ namespace PopBugs.Game {
                 // With no argument this only reads the current play-area body.
                 gameBounds = (Body)(Table)l[1];
             }
-            return l.SetStack((Table)gameBounds);
+            return l.SetStack(gameBounds);
         }
         
         int Script_PlayAreaScreenPadding(Thread l) {
@@ -2289,7 +2289,7 @@ namespace PopBugs.Game {
         }
         
         Time GetCurrentRenderTime() {
-            return (Time)Time.Zero + timer.Elapsed;
+            return Time.Zero + timer.Elapsed;
         }
 
         void DrawSkeleton(SkeletonDrawable skel) {
