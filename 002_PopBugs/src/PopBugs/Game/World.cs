@@ -2153,8 +2153,7 @@ namespace PopBugs.Game {
             // rectangle instead of being copied into the batch in one piece.
             if(verts == null || indices == null || verts.Length > 2048 || indices.Length > 1536) {
                 // Too big for the batch - draw them piecemeal
-                Sprite.SpriteRectIterator pieces = sprite.Pieces;
-                foreach(Sprite.RectanglePair pair in pieces) {
+                foreach(Sprite.RectanglePair pair in sprite.Pieces) {
                     batch.DrawRect(pair.Dest, pair.Source, color);
                 }
                 return;
@@ -2657,8 +2656,7 @@ namespace PopBugs.Game {
                 return null;
             }
             
-            AudioPlayer dragon = new AudioPlayer(player) { Metatable = this.audioPlayerMetatable };
-            return dragon;
+            return new AudioPlayer(player) { Metatable = this.audioPlayerMetatable };
         }
 
         ClipPlayer CreatePlayerCore(LString soundName) {
