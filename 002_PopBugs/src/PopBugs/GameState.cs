@@ -206,10 +206,10 @@ namespace PopBugs {
         /// with the rest, returning all of its results to the caller.
         /// </summary>
         private int Script_Exec(Thread l) {
-            var paramV = (LString) l[1];
-            if (paramV.IsNil)
+            var pathV = (LString) l[1];
+            if (pathV.IsNil)
                 throw new ArgumentNullException("Path parameter expected.");
-            var fn = LoadScript(paramV.ToString());
+            var fn = LoadScript(pathV.ToString());
             if (fn == null)
                 throw new Exception("The script could not be loaded.");
             l[1] = fn;
@@ -220,10 +220,9 @@ namespace PopBugs {
         private Function LoadScript(string scriptName) {
             using (var rs = fs.Open(scriptName, FileAccess.Read,
                 FileMode.Open, FileFlags.None)) {
-                // The local shadows the field; this.script is the Lua state.
-                var script = this.script.LoadFunction(rs);
-                Function.Optimize(script);
-                return script;
+                var fn = this.script.LoadFunction(rs);
+                Function.Optimize(fn);
+                return fn;
             }
         }
 
