@@ -189,8 +189,7 @@ namespace PopBugs {
             uiTouchDispatcher.DispatchTouchData();
             if (world != null)
                 world.Tick();
-            var levelVal = script.Globals[Name_Level];
-            var levelTable = levelVal.ToTable();
+            var levelTable = script.Globals[Name_Level].ToTable();
             if (levelTable != null) {
                 var levelCb = levelTable[Name_OnTick].ToCallable();
                 if (levelCb.IsNotNil)

@@ -101,8 +101,7 @@ namespace PopBugs {
         public static string UrlEncodeASCII(string data) {
             // ASCII encoding, so any non-ASCII character is replaced before escaping rather than
             // written as UTF-8.
-            var utf8bytes = Encoding.ASCII.GetBytes(data);
-            return UrlEncode(utf8bytes);
+            return UrlEncode(Encoding.ASCII.GetBytes(data));
         }
 
         public static Value DeepCopyValue(Value val) {
