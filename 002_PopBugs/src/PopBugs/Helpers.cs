@@ -68,25 +68,25 @@ namespace PopBugs {
             // three.
             var buf = new StringBuilder(data.Length * 2);
             foreach (var c in data) {
-                // Despite the name, true here means the byte must be percent-escaped; letters,
-                // digits and - . _ ~ set it false and pass through as-is.
-                var unreserved = true;
+                // True means the byte must be percent-escaped; letters, digits and - . _ ~ set it
+                // false and pass through as-is.
+                var mustEscape = true;
                 if ((c >= 0x41 && c <= 0x5A) || // A-Z
                     (c >= 0x61 && c <= 0x7A) || // a-z
                     (c >= 0x30 && c <= 0x39)) // 0-9
-                    unreserved = false;
+                    mustEscape = false;
                 else
                     switch ((char) c) {
                         case '-':
                         case '.':
                         case '_':
                         case '~':
-                            unreserved = false;
+                            mustEscape = false;
                             break;
                         default:
                             break;
                     }
-                if (unreserved) {
+                if (mustEscape) {
                     buf.Append('%');
                     // High nibble then low nibble in upper-case hex, so a space byte 0x20 becomes
                     // "%20".
