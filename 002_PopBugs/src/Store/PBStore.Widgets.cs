@@ -270,12 +270,12 @@ namespace Store
 		
 		private void onShowing(object sender, EventArgs e)
 		{
-			LayoutOrientation currentOrientaion = _currentLayoutOrientation;
+			LayoutOrientation currentOrientation = _currentLayoutOrientation;
 		}
 		
 		private void onShown(object sender, EventArgs e)
 		{
-			LayoutOrientation currentOrientaion = _currentLayoutOrientation;
+			LayoutOrientation currentOrientation = _currentLayoutOrientation;
 		}
 		
 		private LayoutOrientation _currentLayoutOrientation;
