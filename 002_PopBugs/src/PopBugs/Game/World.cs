@@ -2456,29 +2456,29 @@ namespace PopBugs.Game {
             DrawSprite(spr.Sprite, spr.Tint);
         }
         
-        void GetDrawableRenderMatrix(Drawable obj, out Matrix3x3A mtx) {
+        void GetDrawableRenderMatrix(Drawable drw, out Matrix3x3A mtx) {
             float sin, cos;
-            MathHelper.FastSinCos(MathHelper.FastFixAngle(obj.Rotation), out sin, out cos);
-            mtx.M11 = obj.Scale * cos;
-            mtx.M12 = -obj.Scale * sin;
-            mtx.M13 = obj.Offset.X;
-            mtx.M21 = obj.Scale * sin;
-            mtx.M22 = obj.Scale * cos;
-            mtx.M23 = obj.Offset.Y;
-            if(obj.Attachment != null) {
+            MathHelper.FastSinCos(MathHelper.FastFixAngle(drw.Rotation), out sin, out cos);
+            mtx.M11 = drw.Scale * cos;
+            mtx.M12 = -drw.Scale * sin;
+            mtx.M13 = drw.Offset.X;
+            mtx.M21 = drw.Scale * sin;
+            mtx.M22 = drw.Scale * cos;
+            mtx.M23 = drw.Offset.Y;
+            if(drw.Attachment != null) {
                 Matrix3x3A altMat;
-                GetRenderMatrix(obj.Attachment, out altMat);
+                GetRenderMatrix(drw.Attachment, out altMat);
                 Matrix3x3A.Premultiply(ref mtx, ref altMat);
             }
         }
         
-        void SetDrawableRenderMatrix(Drawable obj, ref Matrix3x3A mtx) {
+        void SetDrawableRenderMatrix(Drawable drw, ref Matrix3x3A mtx) {
             // Extract an approximate uniform scale
-            obj.Scale = 0.5f * (mtx.C1.Length + mtx.C2.Length);
+            drw.Scale = 0.5f * (mtx.C1.Length + mtx.C2.Length);
             
-            obj.Rotation = (float)Math.Atan2(mtx.M21, mtx.M11);
+            drw.Rotation = (float)Math.Atan2(mtx.M21, mtx.M11);
             
-            obj.Offset = mtx.C3;
+            drw.Offset = mtx.C3;
         }
         
         void GetMobRenderMatrix(Mob mob, out Matrix3x3A mtx) {
