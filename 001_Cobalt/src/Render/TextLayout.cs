@@ -56,8 +56,8 @@ namespace Cobalt.Render
 		TextFormattingStack formatStack = new TextFormattingStack();
 
 		float xpos;
-		float pkc;
-		int pch;
+		float prevKerningComponent;
+		int prevChar;
 
 		int sizeIndex;
 
@@ -400,7 +400,7 @@ namespace Cobalt.Render
 						// Font doesn't have this glyph, skip to next character.
 						continue;
 					}
-					var m = glyphMetrics [charMapOffset + charIndex];
+					var glyphMetric = glyphMetrics [charMapOffset + charIndex];
 
 					// Remember the position and metrics before the last space character.
 					// Justified text must be broken at white space so we remember enough
@@ -421,7 +421,7 @@ namespace Cobalt.Render
 						// The first character lends its left-side bearing to the overall
 						// width of the line so that the preceding cursor (if present) doesn't
 						// overlap the glyph.
-						nextWidth = Math.Max (m.A, 0.0f) + m.B;
+						nextWidth = Math.Max (glyphMetric.A, 0.0f) + glyphMetric.B;
 						firstCharInLine = false;
 					} else {
 						// The subsequent characters add the kerning component from
@@ -429,12 +429,12 @@ namespace Cobalt.Render
 						// left-side bearing.
 						nextWidth = prevKerningComponent
 							+ lineMetric.Spacing
-							+ m.A
-							+ m.B;
+							+ glyphMetric.A
+							+ glyphMetric.B;
 
 						// Apply kerning, which may increase or decrease the distance
 						// between the previous character and the given one.
-						int pair = font.FindKerningPair (prevChar, m.FirstKerningPair, m.NumKerningPairs);
+						int pair = font.FindKerningPair (prevChar, glyphMetric.FirstKerningPair, glyphMetric.NumKerningPairs);
 						if (pair != -1) {
 							nextWidth += kerningPairs [pair].Adjustment;
 						}
@@ -444,7 +444,7 @@ namespace Cobalt.Render
 					nextWidth *= lineScale;
 
 					// Set up parameters for next iteration.
-					prevKerningComponent = m.C;
+					prevKerningComponent = glyphMetric.C;
 					prevChar = ch;
 
 					// Check whether adding this glyph will exceed the bounds of the container.
@@ -674,8 +674,8 @@ namespace Cobalt.Render
 					line = lines.Items [lineIndex];
 					firstCharInLine = true;
 					xpos = 0;
-					pkc = 0;
-					pch = -1;
+					prevKerningComponent = 0;
+					prevChar = -1;
 					glyphTextOffset = line.Index;
 				} else {
 					line = lines.Items [lineIndex];
@@ -776,14 +776,14 @@ namespace Cobalt.Render
 				// The subsequent characters add the kerning component from
 				// the previous character, including the advance width and
 				// left-side bearing.
-				xpos += (pkc
+				xpos += (prevKerningComponent
 					+ glyphMetric.A
 					+ lineMetric.Spacing)
 					* lineScale;
 
 				// Apply kerning, which may increase or decrease the distance
 				// between the previous character and the given one.
-				int pair = font.FindKerningPair (pch, glyphMetric.FirstKerningPair,
+				int pair = font.FindKerningPair (prevChar, glyphMetric.FirstKerningPair,
 					glyphMetric.NumKerningPairs);
 				if (pair >= 0) {
 					xpos += font.kerningPairs [pair].Adjustment * lineScale;
@@ -807,26 +807,26 @@ namespace Cobalt.Render
 			} else {
 				// Images are stored per size, then per layer, then per char. For example, size 1,
 				// 2 layers, layer 1 and 100 chars gives (1*2+1)*100 = 300 as the block start.
-				var metric = font.glyphImages [(sizeIndex * font.numLayers + FontLayer) * font.chars.Length + charIndex];
+				var glyphImage = font.glyphImages [(sizeIndex * font.numLayers + FontLayer) * font.chars.Length + charIndex];
 
 				ret.Type = GlyphType.Glyph;
-				ret.Sheet = font.sheets [metric.SheetIndex];
-				ret.SheetRect.X = metric.SrcRect.X;
-				ret.SheetRect.Y = metric.SrcRect.Y;
-				ret.SheetRect.Width = metric.SrcRect.Width;
-				ret.SheetRect.Height = metric.SrcRect.Height;
-				ret.DestRect.X = origin.X + nextX + metric.OffsetX * scale;
-				ret.DestRect.Y = origin.Y + metric.OffsetY * scale;
-				ret.DestRect.Width = metric.SrcRect.Width * scale;
-				ret.DestRect.Height = metric.SrcRect.Height * scale;
+				ret.Sheet = font.sheets [glyphImage.SheetIndex];
+				ret.SheetRect.X = glyphImage.SrcRect.X;
+				ret.SheetRect.Y = glyphImage.SrcRect.Y;
+				ret.SheetRect.Width = glyphImage.SrcRect.Width;
+				ret.SheetRect.Height = glyphImage.SrcRect.Height;
+				ret.DestRect.X = origin.X + nextX + glyphImage.OffsetX * scale;
+				ret.DestRect.Y = origin.Y + glyphImage.OffsetY * scale;
+				ret.DestRect.Width = glyphImage.SrcRect.Width * scale;
+				ret.DestRect.Height = glyphImage.SrcRect.Height * scale;
 
 				// Text scaling should happen around center.
 				if (this.GlyphScale != 1.0f) {
 					// This keeps a scaled glyph centred on its cell. For example, lineScale 1 and
 					// GlyphScale 2 give -0.5, moving X left by half the source width.
-					float val = lineScale * (1.0f - GlyphScale) * 0.5f;
-					ret.DestRect.X += metric.SrcRect.Width * val;
-					ret.DestRect.Y += metric.SrcRect.Height * val;
+					float centeringScale = lineScale * (1.0f - GlyphScale) * 0.5f;
+					ret.DestRect.X += glyphImage.SrcRect.Width * centeringScale;
+					ret.DestRect.Y += glyphImage.SrcRect.Height * centeringScale;
 				}
 			}
 			ret.Color = formatStack.Color;
@@ -835,8 +835,8 @@ namespace Cobalt.Render
 			xpos += glyphMetric.B * lineScale;
 
 			// Prepare for next iteration.
-			pkc = glyphMetric.C;
-			pch = ch;
+			prevKerningComponent = glyphMetric.C;
+			prevChar = ch;
 			glyphIndex++;
 			return true;
 		}
