@@ -10,7 +10,7 @@ namespace Cobalt.Render
 			int numLineMetrics = info.Header.GetInt16(0x04);
 			int numSheets = info.Header.GetInt16(0x06);
 			// Used as the layer count, multiplying the glyph image count.
-			int charLayerDataSize = info.Header.GetInt32(0x08);
+			int numLayers = info.Header.GetInt32(0x08);
 			int numKerningPairs = info.Header.GetInt32(0x0c);
 
 			return new Font
@@ -18,10 +18,10 @@ namespace Cobalt.Render
 				chars = new int[numChars],
 				lineMetrics = new Font.LineMetric[numLineMetrics],
 				glyphMetrics = new Font.GlyphMetric[numLineMetrics * numChars],
-				glyphImages = new Font.GlyphImage[numLineMetrics * charLayerDataSize * numChars],
+				glyphImages = new Font.GlyphImage[numLineMetrics * numLayers * numChars],
 				sheets = new Texture2D[numSheets],
 				kerningPairs = new Font.KerningPair[numKerningPairs],
-				numLayers = charLayerDataSize,
+				numLayers = numLayers,
 			};
 		}
 
