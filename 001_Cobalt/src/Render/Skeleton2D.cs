@@ -942,25 +942,25 @@ namespace Cobalt.Render
 							sStates[t.TargetIndex].Color = LerpColor(ref keyPairs[i], fracFrame);
 							break;
 						case TimelineTargetType.SlotAttachment:
-							TimelineKey tk;
-							if (GetEventData(ref keyPairs[i], frame, out tk))
-								sStates[t.TargetIndex].AttachmentIndex = tk.Value.AsInt;
+							TimelineKey attachmentKey;
+							if (GetEventData(ref keyPairs[i], frame, out attachmentKey))
+								sStates[t.TargetIndex].AttachmentIndex = attachmentKey.Value.AsInt;
 							break;
 						case TimelineTargetType.DrawOrder:
-							TimelineKey tk2;
-							if (GetEventData(ref keyPairs[i], frame, out tk2))
-								AdjustDrawOrder(tk2.Value.AsUInt);
+							TimelineKey drawOrderKey;
+							if (GetEventData(ref keyPairs[i], frame, out drawOrderKey))
+								AdjustDrawOrder(drawOrderKey.Value.AsUInt);
 							break;
 						case TimelineTargetType.Event:
 							if (eventTriggered != null)
 							{
-								TimelineKey tk3;
-								if (GetEventData(ref keyPairs[i], frame, out tk3))
+								TimelineKey eventKey;
+								if (GetEventData(ref keyPairs[i], frame, out eventKey))
 								{
 									// generate time offset from the key's frame time to the current frame time
 									// so that users can clamp or scale it as they deem fit.
-									var tkt = new TimeSpan((Int64)(tk3.Frame*10000000ul)/60);
-									DispatchEvents(tk3.Value.AsUInt, targetTime - tkt);
+									var eventKeyTime = new TimeSpan((Int64)(eventKey.Frame*10000000ul)/60);
+									DispatchEvents(eventKey.Value.AsUInt, targetTime - eventKeyTime);
 								}
 							}
 							break;
@@ -1052,7 +1052,7 @@ namespace Cobalt.Render
 					// Maps the 0..1 time fraction to the 0..65280 (0xFF00) fixed-point range that
 					// the control points use, since T0 and T1 are bytes shifted left by 8.
 					int targetUTime = (Int32)(fact*65280f + 0.5f);
-					int pxa = 0, pxB = bbi.T0 << 8, pxC = bbi.T1 << 8, pxD = 0xFF00;
+					int pxA = 0, pxB = bbi.T0 << 8, pxC = bbi.T1 << 8, pxD = 0xFF00;
 					int pyA = 0, pyB = 0xFF00, pyD = 0x7F80;
 					// Ten halvings of the curve's parameter range narrow it to about 1/1024,
 					// stopping early once the x of the split point is within one unit of the
@@ -1060,7 +1060,7 @@ namespace Cobalt.Render
 					for (int i=0; i<10; i++)
 					{
 						// Binary subdivision of the bezier curve to find the parameter for the desired time.
-						int ab = (pxa + pxB)/2, bc = (pxB + pxC)/2, cd = (pxC + pxD)/2;
+						int ab = (pxA + pxB)/2, bc = (pxB + pxC)/2, cd = (pxC + pxD)/2;
 						int abc = (ab + bc)/2, bcd = (bc + cd)/2;
 						int abcd = (abc + bcd)/2;
 						// pyD is the midpoint of the current parameter interval; pyA and pyB track
@@ -1071,7 +1071,7 @@ namespace Cobalt.Render
 							break;
 						else if (abcd < targetUTime)
 						{
-							pxB = bcd; pxC = cd; pxa = abcd;
+							pxB = bcd; pxC = cd; pxA = abcd;
 							pyA = pyD;
 						}
 						else
@@ -1205,17 +1205,17 @@ namespace Cobalt.Render
 				}
 
 				// write new array, replacing all '-1' entries with active-flagged ones from the skeleton
-				int skelFlag = 0;
-				while (skelFlag < dOrd.Length && dOrd[skelFlag] == -1)
-					skelFlag++;
-				for (int i2=0; i2<rBuf.Length; i2++)
+				int nextUnmoved = 0;
+				while (nextUnmoved < dOrd.Length && dOrd[nextUnmoved] == -1)
+					nextUnmoved++;
+				for (int drawPos=0; drawPos<rBuf.Length; drawPos++)
 				{
-					if (rBuf[i2] == -1)
+					if (rBuf[drawPos] == -1)
 					{
-						rBuf[i2] = dOrd[skelFlag];
-						skelFlag++;
-						while (skelFlag < dOrd.Length && dOrd[skelFlag] == -1)
-							skelFlag++;
+						rBuf[drawPos] = dOrd[nextUnmoved];
+						nextUnmoved++;
+						while (nextUnmoved < dOrd.Length && dOrd[nextUnmoved] == -1)
+							nextUnmoved++;
 					}
 				}
 				// The dirty range recorded above covers every index written here, so the next
