@@ -182,23 +182,23 @@ namespace Cobalt.Render
                 Texture = null;
 
             Vertex[] verts;
-            int vI, iI;
+            int vertStart, indexStart;
             ushort[] indices;
-            GetBuffer(4, 2, out verts, out vI, out indices, out iI);
+            GetBuffer(4, 2, out verts, out vertStart, out indices, out indexStart);
 
-            verts[vI].Pos = new Vec2(dest.X, dest.Y);  // tl
-            verts[vI].Uv  = new Vec2(src.X, src.Y);
-            verts[vI + 1].Pos = new Vec2(dest.X + dest.Width, dest.Y);  // tr
-            verts[vI + 1].Uv  = new Vec2(src.X + src.Width, src.Y);
-            verts[vI + 2].Pos = new Vec2(dest.X + dest.Width, dest.Y + dest.Height);  // br
-            verts[vI + 2].Uv  = new Vec2(src.X + src.Width, src.Y + src.Height);
-            verts[vI + 3].Pos = new Vec2(dest.X, dest.Y + dest.Height);  // bl
-            verts[vI + 3].Uv  = new Vec2(src.X, src.Y + src.Height);
+            verts[vertStart].Pos = new Vec2(dest.X, dest.Y);  // tl
+            verts[vertStart].Uv  = new Vec2(src.X, src.Y);
+            verts[vertStart + 1].Pos = new Vec2(dest.X + dest.Width, dest.Y);  // tr
+            verts[vertStart + 1].Uv  = new Vec2(src.X + src.Width, src.Y);
+            verts[vertStart + 2].Pos = new Vec2(dest.X + dest.Width, dest.Y + dest.Height);  // br
+            verts[vertStart + 2].Uv  = new Vec2(src.X + src.Width, src.Y + src.Height);
+            verts[vertStart + 3].Pos = new Vec2(dest.X, dest.Y + dest.Height);  // bl
+            verts[vertStart + 3].Uv  = new Vec2(src.X, src.Y + src.Height);
             for (int i = 0; i < 4; i++)
-                verts[vI + i].Cl = color;
+                verts[vertStart + i].Cl = color;
 
-            indices[iI + 0] = 0; indices[iI + 1] = 1; indices[iI + 2] = 2;
-            indices[iI + 3] = 0; indices[iI + 4] = 2; indices[iI + 5] = 3;
+            indices[indexStart + 0] = 0; indices[indexStart + 1] = 1; indices[indexStart + 2] = 2;
+            indices[indexStart + 3] = 0; indices[indexStart + 4] = 2; indices[indexStart + 5] = 3;
 
             ReleaseBuffer(4, 2);
         }
