@@ -1234,8 +1234,7 @@ namespace Cobalt.Render
 					// The flag bit set means the low 31 bits directly index MetadataSource for a
 					// single event.
 					int i = (int)eventData & Int32.MaxValue;
-					var tprop = ps[i];
-					eventTriggered.Invoke(this, tprop, timeOffset);
+					eventTriggered.Invoke(this, ps[i], timeOffset);
 				}
 				else
 				{
@@ -1246,9 +1245,8 @@ namespace Cobalt.Render
 					{
 						UInt32 ksd = ksv[ksp].AsUInt;
 						int i = (int)ksd & Int32.MaxValue;
-						var tprop = ps[i];
 
-						eventTriggered.Invoke(this, tprop, timeOffset);
+						eventTriggered.Invoke(this, ps[i], timeOffset);
 
 						if ((ksd & 0x80000000) != 0)
 							break;
