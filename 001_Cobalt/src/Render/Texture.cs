@@ -18,7 +18,7 @@ namespace Cobalt.Render
         protected internal override void Unload()
         {
             if (this.tex == null) return;
-            ((PixelBuffer)this.tex).Dispose();
+            this.tex.Dispose();
             this.tex = null;
         }
 
