@@ -1155,25 +1155,25 @@ namespace Cobalt.Render
 				{
 					// The flag bit set means this one packed word is the whole reorder; the low 16
 					// bits are the slot's original draw index.
-					int bonOrig = (int)reorderKeyValue & 0x0000FFFF;
+					int origIndex = (int)reorderKeyValue & 0x0000FFFF;
 					// Bits 16..30 hold a signed 15-bit slot offset: the left shift drops the flag
 					// bit and the arithmetic right shift sign-extends. For example, 0x8001_0003
 					// packs slot 3 with a delta of +2, giving the new position 5; 0x80007FFF-style
 					// values with bit 30 set give negative deltas.
-					int bonChng = (Int32)reorderKeyValue << 1 >> 17;
-					int bonNewT = bonOrig + bonChng;
+					int indexDelta = (Int32)reorderKeyValue << 1 >> 17;
+					int newIndex = origIndex + indexDelta;
 					// don't need to signal to remove the changed index here, since right after this loop will discover it
-					if (bonOrig < minDirtyDrawOrderEntry)
-						minDirtyDrawOrderEntry = bonOrig;
-					if (bonOrig > maxDirtyDrawOrderEntry)
-						maxDirtyDrawOrderEntry = bonOrig;
-					if (bonNewT < minDirtyDrawOrderEntry)
-						minDirtyDrawOrderEntry = bonNewT;
-					if (bonNewT > maxDirtyDrawOrderEntry)
-						maxDirtyDrawOrderEntry = bonNewT;
+					if (origIndex < minDirtyDrawOrderEntry)
+						minDirtyDrawOrderEntry = origIndex;
+					if (origIndex > maxDirtyDrawOrderEntry)
+						maxDirtyDrawOrderEntry = origIndex;
+					if (newIndex < minDirtyDrawOrderEntry)
+						minDirtyDrawOrderEntry = newIndex;
+					if (newIndex > maxDirtyDrawOrderEntry)
+						maxDirtyDrawOrderEntry = newIndex;
 
-					rBuf[ bonNewT ] = bonOrig;
-					dOrd[ bonOrig ] = -1;
+					rBuf[ newIndex ] = origIndex;
+					dOrd[ origIndex ] = -1;
 				}
 				else
 				{
@@ -1183,21 +1183,21 @@ namespace Cobalt.Render
 					for (int ksp = (int)reorderKeyValue; ksp < ksv.Length; ksp++)
 					{
 						uint ksd = ksv[ksp].AsUInt;
-						int bonOrig = (int)ksd & 0x0000FFFF;
-						int bonChng = (Int32)ksd << 1 >> 17;
-						int bonNewT = bonOrig + bonChng;
-						if (bonOrig < minDirtyDrawOrderEntry)
-							minDirtyDrawOrderEntry = bonOrig;
-						if (bonOrig > maxDirtyDrawOrderEntry)
-							maxDirtyDrawOrderEntry = bonOrig;
-						if (bonNewT < minDirtyDrawOrderEntry)
-							minDirtyDrawOrderEntry = bonNewT;
-						if (bonNewT > maxDirtyDrawOrderEntry)
-							maxDirtyDrawOrderEntry = bonNewT;
+						int origIndex = (int)ksd & 0x0000FFFF;
+						int indexDelta = (Int32)ksd << 1 >> 17;
+						int newIndex = origIndex + indexDelta;
+						if (origIndex < minDirtyDrawOrderEntry)
+							minDirtyDrawOrderEntry = origIndex;
+						if (origIndex > maxDirtyDrawOrderEntry)
+							maxDirtyDrawOrderEntry = origIndex;
+						if (newIndex < minDirtyDrawOrderEntry)
+							minDirtyDrawOrderEntry = newIndex;
+						if (newIndex > maxDirtyDrawOrderEntry)
+							maxDirtyDrawOrderEntry = newIndex;
 						
 						// just swap whatever was there, it really doesn't matter.
-						rBuf[ bonNewT ] = bonOrig;
-						dOrd[ bonOrig ] = -1;
+						rBuf[ newIndex ] = origIndex;
+						dOrd[ origIndex ] = -1;
 
 						if ((ksd & 0x80000000) != 0)
 							break;
