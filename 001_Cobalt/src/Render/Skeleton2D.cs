@@ -193,7 +193,7 @@ namespace Cobalt.Render
 				get
 				{
 					// Feel free to optimize this division at the bit level
-					return new TimeSpan((Int64)(LengthInFrames*10000000ul)/60);
+					return new TimeSpan(LengthInFrames*TimeSpan.TicksPerSecond/60);
 				}
 			}
 		}
@@ -812,7 +812,7 @@ namespace Cobalt.Render
 			{
 				// Same 60-frames-per-second conversion as AnimationInfo.Length; for example 0.5
 				// seconds gives frame 30.
-				double frame = (double)targetTime.Ticks * 60d / 10000000.0d;
+				double frame = (double)targetTime.Ticks * 60d / TimeSpan.TicksPerSecond;
 
 				// maxValidCachedFrame is the earliest end frame among the cached pairs, so below
 				// it no pair needs to move on.
@@ -908,7 +908,7 @@ namespace Cobalt.Render
 			private void LerpKeys()
 			{
 				// compute target frame, round down to next whole frame.
-				double fracFrame = (double)targetTime.Ticks * 60d / 10000000.0d;
+				double fracFrame = (double)targetTime.Ticks * 60d / TimeSpan.TicksPerSecond;
 				uint frame = (UInt32)fracFrame;
 
 				// local copies for a bit of extra speed
@@ -959,7 +959,7 @@ namespace Cobalt.Render
 								{
 									// generate time offset from the key's frame time to the current frame time
 									// so that users can clamp or scale it as they deem fit.
-									var eventKeyTime = new TimeSpan((Int64)(eventKey.Frame*10000000ul)/60);
+									var eventKeyTime = new TimeSpan(eventKey.Frame*TimeSpan.TicksPerSecond/60);
 									DispatchEvents(eventKey.Value.AsUInt, targetTime - eventKeyTime);
 								}
 							}
