@@ -193,7 +193,7 @@ namespace Cobalt.Render
 				get
 				{
 					// Feel free to optimize this division at the bit level
-					return new TimeSpan((Int64)(LengthInFrames*10000000ul)/60);
+					return new TimeSpan(LengthInFrames*TimeSpan.TicksPerSecond/60);
 				}
 			}
 		}
@@ -812,7 +812,7 @@ namespace Cobalt.Render
 			{
 				// Same 60-frames-per-second conversion as AnimationInfo.Length; for example 0.5
 				// seconds gives frame 30.
-				double frame = (double)targetTime.Ticks * 60d / 10000000.0d;
+				double frame = (double)targetTime.Ticks * 60d / TimeSpan.TicksPerSecond;
 
 				// maxValidCachedFrame is the earliest end frame among the cached pairs, so below
 				// it no pair needs to move on.
@@ -908,7 +908,7 @@ namespace Cobalt.Render
 			private void LerpKeys()
 			{
 				// compute target frame, round down to next whole frame.
-				double fracFrame = (double)targetTime.Ticks * 60d / 10000000.0d;
+				double fracFrame = (double)targetTime.Ticks * 60d / TimeSpan.TicksPerSecond;
 				uint frame = (UInt32)fracFrame;
 
 				// local copies for a bit of extra speed
@@ -942,25 +942,25 @@ namespace Cobalt.Render
 							sStates[t.TargetIndex].Color = LerpColor(ref keyPairs[i], fracFrame);
 							break;
 						case TimelineTargetType.SlotAttachment:
-							TimelineKey tk;
-							if (GetEventData(ref keyPairs[i], frame, out tk))
-								sStates[t.TargetIndex].AttachmentIndex = tk.Value.AsInt;
+							TimelineKey attachmentKey;
+							if (GetEventData(ref keyPairs[i], frame, out attachmentKey))
+								sStates[t.TargetIndex].AttachmentIndex = attachmentKey.Value.AsInt;
 							break;
 						case TimelineTargetType.DrawOrder:
-							TimelineKey tk2;
-							if (GetEventData(ref keyPairs[i], frame, out tk2))
-								AdjustDrawOrder(tk2.Value.AsUInt);
+							TimelineKey drawOrderKey;
+							if (GetEventData(ref keyPairs[i], frame, out drawOrderKey))
+								AdjustDrawOrder(drawOrderKey.Value.AsUInt);
 							break;
 						case TimelineTargetType.Event:
 							if (eventTriggered != null)
 							{
-								TimelineKey tk3;
-								if (GetEventData(ref keyPairs[i], frame, out tk3))
+								TimelineKey eventKey;
+								if (GetEventData(ref keyPairs[i], frame, out eventKey))
 								{
 									// generate time offset from the key's frame time to the current frame time
 									// so that users can clamp or scale it as they deem fit.
-									var tkt = new TimeSpan((Int64)(tk3.Frame*10000000ul)/60);
-									DispatchEvents(tk3.Value.AsUInt, targetTime - tkt);
+									var eventKeyTime = new TimeSpan(eventKey.Frame*TimeSpan.TicksPerSecond/60);
+									DispatchEvents(eventKey.Value.AsUInt, targetTime - eventKeyTime);
 								}
 							}
 							break;
@@ -1052,7 +1052,7 @@ namespace Cobalt.Render
 					// Maps the 0..1 time fraction to the 0..65280 (0xFF00) fixed-point range that
 					// the control points use, since T0 and T1 are bytes shifted left by 8.
 					int targetUTime = (Int32)(fact*65280f + 0.5f);
-					int pxa = 0, pxB = bbi.T0 << 8, pxC = bbi.T1 << 8, pxD = 0xFF00;
+					int pxA = 0, pxB = bbi.T0 << 8, pxC = bbi.T1 << 8, pxD = 0xFF00;
 					int pyA = 0, pyB = 0xFF00, pyD = 0x7F80;
 					// Ten halvings of the curve's parameter range narrow it to about 1/1024,
 					// stopping early once the x of the split point is within one unit of the
@@ -1060,7 +1060,7 @@ namespace Cobalt.Render
 					for (int i=0; i<10; i++)
 					{
 						// Binary subdivision of the bezier curve to find the parameter for the desired time.
-						int ab = (pxa + pxB)/2, bc = (pxB + pxC)/2, cd = (pxC + pxD)/2;
+						int ab = (pxA + pxB)/2, bc = (pxB + pxC)/2, cd = (pxC + pxD)/2;
 						int abc = (ab + bc)/2, bcd = (bc + cd)/2;
 						int abcd = (abc + bcd)/2;
 						// pyD is the midpoint of the current parameter interval; pyA and pyB track
@@ -1071,7 +1071,7 @@ namespace Cobalt.Render
 							break;
 						else if (abcd < targetUTime)
 						{
-							pxB = bcd; pxC = cd; pxa = abcd;
+							pxB = bcd; pxC = cd; pxA = abcd;
 							pyA = pyD;
 						}
 						else
@@ -1155,25 +1155,25 @@ namespace Cobalt.Render
 				{
 					// The flag bit set means this one packed word is the whole reorder; the low 16
 					// bits are the slot's original draw index.
-					int bonOrig = (int)reorderKeyValue & 0x0000FFFF;
+					int origIndex = (int)reorderKeyValue & 0x0000FFFF;
 					// Bits 16..30 hold a signed 15-bit slot offset: the left shift drops the flag
 					// bit and the arithmetic right shift sign-extends. For example, 0x8001_0003
 					// packs slot 3 with a delta of +2, giving the new position 5; 0x80007FFF-style
 					// values with bit 30 set give negative deltas.
-					int bonChng = (Int32)reorderKeyValue << 1 >> 17;
-					int bonNewT = bonOrig + bonChng;
+					int indexDelta = (Int32)reorderKeyValue << 1 >> 17;
+					int newIndex = origIndex + indexDelta;
 					// don't need to signal to remove the changed index here, since right after this loop will discover it
-					if (bonOrig < minDirtyDrawOrderEntry)
-						minDirtyDrawOrderEntry = bonOrig;
-					if (bonOrig > maxDirtyDrawOrderEntry)
-						maxDirtyDrawOrderEntry = bonOrig;
-					if (bonNewT < minDirtyDrawOrderEntry)
-						minDirtyDrawOrderEntry = bonNewT;
-					if (bonNewT > maxDirtyDrawOrderEntry)
-						maxDirtyDrawOrderEntry = bonNewT;
+					if (origIndex < minDirtyDrawOrderEntry)
+						minDirtyDrawOrderEntry = origIndex;
+					if (origIndex > maxDirtyDrawOrderEntry)
+						maxDirtyDrawOrderEntry = origIndex;
+					if (newIndex < minDirtyDrawOrderEntry)
+						minDirtyDrawOrderEntry = newIndex;
+					if (newIndex > maxDirtyDrawOrderEntry)
+						maxDirtyDrawOrderEntry = newIndex;
 
-					rBuf[ bonNewT ] = bonOrig;
-					dOrd[ bonOrig ] = -1;
+					rBuf[ newIndex ] = origIndex;
+					dOrd[ origIndex ] = -1;
 				}
 				else
 				{
@@ -1183,21 +1183,21 @@ namespace Cobalt.Render
 					for (int ksp = (int)reorderKeyValue; ksp < ksv.Length; ksp++)
 					{
 						uint ksd = ksv[ksp].AsUInt;
-						int bonOrig = (int)ksd & 0x0000FFFF;
-						int bonChng = (Int32)ksd << 1 >> 17;
-						int bonNewT = bonOrig + bonChng;
-						if (bonOrig < minDirtyDrawOrderEntry)
-							minDirtyDrawOrderEntry = bonOrig;
-						if (bonOrig > maxDirtyDrawOrderEntry)
-							maxDirtyDrawOrderEntry = bonOrig;
-						if (bonNewT < minDirtyDrawOrderEntry)
-							minDirtyDrawOrderEntry = bonNewT;
-						if (bonNewT > maxDirtyDrawOrderEntry)
-							maxDirtyDrawOrderEntry = bonNewT;
+						int origIndex = (int)ksd & 0x0000FFFF;
+						int indexDelta = (Int32)ksd << 1 >> 17;
+						int newIndex = origIndex + indexDelta;
+						if (origIndex < minDirtyDrawOrderEntry)
+							minDirtyDrawOrderEntry = origIndex;
+						if (origIndex > maxDirtyDrawOrderEntry)
+							maxDirtyDrawOrderEntry = origIndex;
+						if (newIndex < minDirtyDrawOrderEntry)
+							minDirtyDrawOrderEntry = newIndex;
+						if (newIndex > maxDirtyDrawOrderEntry)
+							maxDirtyDrawOrderEntry = newIndex;
 						
 						// just swap whatever was there, it really doesn't matter.
-						rBuf[ bonNewT ] = bonOrig;
-						dOrd[ bonOrig ] = -1;
+						rBuf[ newIndex ] = origIndex;
+						dOrd[ origIndex ] = -1;
 
 						if ((ksd & 0x80000000) != 0)
 							break;
@@ -1205,17 +1205,17 @@ namespace Cobalt.Render
 				}
 
 				// write new array, replacing all '-1' entries with active-flagged ones from the skeleton
-				int skelFlag = 0;
-				while (skelFlag < dOrd.Length && dOrd[skelFlag] == -1)
-					skelFlag++;
-				for (int i2=0; i2<rBuf.Length; i2++)
+				int nextUnmoved = 0;
+				while (nextUnmoved < dOrd.Length && dOrd[nextUnmoved] == -1)
+					nextUnmoved++;
+				for (int drawPos=0; drawPos<rBuf.Length; drawPos++)
 				{
-					if (rBuf[i2] == -1)
+					if (rBuf[drawPos] == -1)
 					{
-						rBuf[i2] = dOrd[skelFlag];
-						skelFlag++;
-						while (skelFlag < dOrd.Length && dOrd[skelFlag] == -1)
-							skelFlag++;
+						rBuf[drawPos] = dOrd[nextUnmoved];
+						nextUnmoved++;
+						while (nextUnmoved < dOrd.Length && dOrd[nextUnmoved] == -1)
+							nextUnmoved++;
 					}
 				}
 				// The dirty range recorded above covers every index written here, so the next
@@ -1234,8 +1234,7 @@ namespace Cobalt.Render
 					// The flag bit set means the low 31 bits directly index MetadataSource for a
 					// single event.
 					int i = (int)eventData & Int32.MaxValue;
-					var tprop = ps[i];
-					eventTriggered.Invoke(this, tprop, timeOffset);
+					eventTriggered.Invoke(this, ps[i], timeOffset);
 				}
 				else
 				{
@@ -1246,9 +1245,8 @@ namespace Cobalt.Render
 					{
 						UInt32 ksd = ksv[ksp].AsUInt;
 						int i = (int)ksd & Int32.MaxValue;
-						var tprop = ps[i];
 
-						eventTriggered.Invoke(this, tprop, timeOffset);
+						eventTriggered.Invoke(this, ps[i], timeOffset);
 
 						if ((ksd & 0x80000000) != 0)
 							break;
