@@ -138,7 +138,7 @@ namespace Cobalt.Data {
       }
 
       // Bureaucrat data
-      private ResourceLoader[] loaders = new ResourceLoader[0x0f];
+      private ResourceLoader[] loaders = new ResourceLoader[(int)ResourceClass.NumResourceClasses];
 
       // Input pack data
       private AsyncReadStream readStream;

@@ -249,7 +249,7 @@ namespace Cobalt.Data
 				throw new InvalidCastException();
 
 			// Empty string..
-			if (rec.Data == uint.MaxValue)
+			if (rec.Data == PropertySets.EmptyStringData)
 				return String.Empty;
 
 			return owner.strings[rec.Data];

@@ -242,10 +242,10 @@ namespace Cobalt.Data
 					throw new FileNotFoundException("The game file could not be opened.", path);
 
 				// Read header
-				LoadBytes(input, 60);
+				LoadBytes(input, PackHeader.Size);
 				PackHeader header = PackHeader.Parse(loadBuffer, 0);
 				// Only this magic and version 6 are accepted.
-				if (header.Magic != 0x43504B47u || header.Version != 6u)
+				if (header.Magic != PackHeader.MagicValue || header.Version != PackHeader.CurrentVersion)
 					throw new InvalidDataException("Invalid pack header.");
 
 				// Create decompression stream
