@@ -125,7 +125,7 @@ namespace Cobalt.Audio
             }
             // The writer did not produce those bytes, so its position is moved past them before
             // the pad byte is written.
-            w.BaseStream.Seek((long)chunkSizeData, SeekOrigin.Current);
+            w.BaseStream.Seek(chunkSizeData, SeekOrigin.Current);
 
             if (chunkSizeData % 2 != 0) {
                 w.Write((byte)0);

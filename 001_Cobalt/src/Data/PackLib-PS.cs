@@ -545,13 +545,13 @@ namespace Cobalt.Data {
             throw new NotSupportedException();
          }
 
-         public override long Length { get { return (long)length; } }
+         public override long Length { get { return length; } }
          public override void SetLength(long value) {
             throw new NotSupportedException();
          }
 
          public override long Position {
-            get { return (long)position; }
+            get { return position; }
             set { throw new NotSupportedException(); }
          }
          public override long Seek(long offset, SeekOrigin origin) {
@@ -594,10 +594,10 @@ namespace Cobalt.Data {
 
          public int ReadInt32() {
             LoadParseBuffer(4);
-            return (int)parseBuffer[0] |
-                (int)parseBuffer[1] << 8 |
-                (int)parseBuffer[2] << 16 |
-                (int)parseBuffer[3] << 24;
+            return parseBuffer[0] |
+                parseBuffer[1] << 8 |
+                parseBuffer[2] << 16 |
+                parseBuffer[3] << 24;
          }
 
          public void Read(

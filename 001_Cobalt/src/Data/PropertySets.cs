@@ -65,7 +65,7 @@ namespace Cobalt.Data
 			/// </summary>
 			public PropertyType PropertyType
 			{
-				get { return (PropertyType)(uint)(NameAndType >> 24); }
+				get { return (PropertyType)(NameAndType >> 24); }
 			}
 		}
 
@@ -100,12 +100,12 @@ namespace Cobalt.Data
 
 		IEnumerator<PropertySet> IEnumerable<PropertySet>.GetEnumerator()
 		{
-			return (IEnumerator<PropertySet>)new Enumerator(this);
+			return new Enumerator(this);
 		}
 
 		IEnumerator IEnumerable.GetEnumerator()
 		{
-			return (IEnumerator)new Enumerator(this);
+			return new Enumerator(this);
 		}
 
 		/// <summary>
@@ -139,7 +139,7 @@ namespace Cobalt.Data
 
 			object IEnumerator.Current
 			{
-				get { return (object)Current; }
+				get { return Current; }
 			}
 
 			void IDisposable.Dispose()
