@@ -420,10 +420,10 @@ namespace Cobalt.Data {
           byte[] buffer, int index, int count) {
          var stm = decodeStream ?? packData;
          while (count > 0) {
-            int refilled = stm.Read(buffer, index, count);
-            if (refilled == 0) break;
-            index += refilled;
-            count -= refilled;
+            int bytesRead = stm.Read(buffer, index, count);
+            if (bytesRead == 0) break;
+            index += bytesRead;
+            count -= bytesRead;
          }
          if (count != 0) throw new EndOfStreamException();
       }
@@ -488,13 +488,13 @@ namespace Cobalt.Data {
             if (position == length || baseStm == null) return;
 
             // Read out the rest of the resource data
-            var reader = Loader.loadBuffer;
-            int oldLim = length - position;
-            while (oldLim > 0) {
+            var skipBuffer = Loader.loadBuffer;
+            int remaining = length - position;
+            while (remaining > 0) {
                int thisRead = baseStm.Read(
-                   reader, 0, Math.Min(oldLim, reader.Length));
+                   skipBuffer, 0, Math.Min(remaining, skipBuffer.Length));
                if (thisRead == 0) throw new EndOfStreamException();
-               oldLim -= thisRead;
+               remaining -= thisRead;
             }
          }
 
@@ -518,12 +518,12 @@ namespace Cobalt.Data {
                Array.Copy(this.buffer, bufferOffset + position, buffer, offset, count);
                position += count;
             } else {
-               int d = 0, r;
-               while (d < count) {
-                  r = baseStream.Read(buffer, offset + d, count - d);
-                  if (r == 0) throw new EndOfStreamException();
-                  position += r;
-                  d += r;
+               int done = 0, read;
+               while (done < count) {
+                  read = baseStream.Read(buffer, offset + done, count - done);
+                  if (read == 0) throw new EndOfStreamException();
+                  position += read;
+                  done += read;
                }
             }
 

@@ -45,7 +45,7 @@ namespace Cobalt.Data
 
 			// Read the end offset of the hashed data
 			if (patchStream.Read(buf, 0, 28) != 28) return false;
-			long droidOffset = BitConverter.ToInt64(buf, 12);
+			long hashedDataEnd = BitConverter.ToInt64(buf, 12);
 
 			// Hash rest of file after this point
 			// and check against stored hash.
@@ -53,9 +53,9 @@ namespace Cobalt.Data
 			using (var sha1 = new SHA1CryptoServiceProvider())
 			{
 				sha1.TransformBlock(buf, 0, 28, buf, 0);
-				for (long pos = 56; pos < droidOffset; )
+				for (long pos = 56; pos < hashedDataEnd; )
 				{
-					long amt = patchStream.Read(buf, 0, (int)Math.Min(buf.Length, droidOffset - pos));
+					long amt = patchStream.Read(buf, 0, (int)Math.Min(buf.Length, hashedDataEnd - pos));
 					if (amt == 0) break;
 					sha1.TransformBlock(buf, 0, (int)amt, buf, 0);
 					pos += amt;

@@ -221,8 +221,8 @@ namespace Cobalt.Data
 			if (prefix.IsNil)
 				throw new ArgumentNullException("prefix");
 
-			var pr = InternalRegisterPack(path, ref prefix);
-			handle = new PackHandle(pr);
+			var pack = InternalRegisterPack(path, ref prefix);
+			handle = new PackHandle(pack);
 		}
 
 		PackRec InternalRegisterPack(String path, ref LString prefix)
@@ -414,18 +414,18 @@ namespace Cobalt.Data
 
 		public PackHandle FindPackByPath(String path)
 		{
-			var pr = FindPackRec(path);
-			if (pr == null)
+			var pack = FindPackRec(path);
+			if (pack == null)
 				return null;
-			return new PackHandle(pr);
+			return new PackHandle(pack);
 		}
 
 		public PackHandle FindPackByResource(LString name)
 		{
-			var r = FindResRec(name);
-			if (r == null)
+			var res = FindResRec(name);
+			if (res == null)
 				return null;
-			return new PackHandle(r.Pack);
+			return new PackHandle(res.Pack);
 		}
 
 		public void RegisterResourceLoader(ResourceClass resClass, ResourceLoader loader)
@@ -677,21 +677,21 @@ namespace Cobalt.Data
 		/// </summary>
 		static PackRec PopFromLoadChainCore(ref PackRec chain)
 		{
-			PackRec chainFirst = chain;
-			if (chainFirst == null)
+			PackRec tail = chain;
+			if (tail == null)
 				return null;
 
 			PackRec prev = null;
-			for (; chainFirst.LoadNext != null; chainFirst = chainFirst.LoadNext)
-				prev = chainFirst;
+			for (; tail.LoadNext != null; tail = tail.LoadNext)
+				prev = tail;
 
 			if (prev == null)
-				chain = chainFirst.LoadNext;
+				chain = tail.LoadNext;
 			else
-				prev.LoadNext = chainFirst.LoadNext;
+				prev.LoadNext = tail.LoadNext;
 
-			chainFirst.LoadNext = null;
-			return chainFirst;
+			tail.LoadNext = null;
+			return tail;
 		}
 	}
 
