@@ -26,9 +26,9 @@ namespace Cobalt.Audio
             // Sixteen players are made up front. AllocPlayer makes more when the free list is
             // empty, and those join the free list later, so the pool only grows.
             for (int i = 0; i < 16; i++) {
-                ClipPlayer p = new ClipPlayer();
-                p.Next = this.freeList;
-                this.freeList = p;
+                ClipPlayer player = new ClipPlayer();
+                player.Next = this.freeList;
+                this.freeList = player;
             }
         }
 
@@ -165,9 +165,9 @@ namespace Cobalt.Audio
             private uint sequenceNumber = 1;
             private int  refCount;
 
-            internal void SetupPlayer(ResourceHandle clip)
+            internal void SetupPlayer(ResourceHandle clipHandle)
             {
-                this.clipHandle = clip;
+                this.clipHandle = clipHandle;
                 SetupPlayer();
             }
 

@@ -160,14 +160,14 @@ namespace Cobalt.Base
       // folder is missing there. Returns null once no mount is left.
       for (int iMount = 0; ; )
       {
-        string path2 = GetOsPath(path, ref iMount);
-        if (path2 == null)
+        string osPath = GetOsPath(path, ref iMount);
+        if (osPath == null)
         {
           return null;
         }
         try
         {
-          Stream stream = new FileStream(path2, openMode, access, shareMode);
+          Stream stream = new FileStream(osPath, openMode, access, shareMode);
           return stream;
         }
         catch (FileNotFoundException) {
@@ -188,23 +188,23 @@ namespace Cobalt.Base
       int iMount = 0;
       for (; ; )
       {
-        string path2 = GetOsPath(path, ref iMount);
-        if (path2 == null)
+        string osPath = GetOsPath(path, ref iMount);
+        if (osPath == null)
         {
           return null;
         }
-        if (File.Exists(path2))
+        if (File.Exists(osPath))
         {
-          return path2;
+          return osPath;
         }
       }
     }
 
     /// <summary>
-    /// Returns the OS path for the next matching mount at or after iPath, and advances iPath past
+    /// Returns the OS path for the next matching mount at or after iMount, and advances iMount past
     /// it so callers can resume. Returns null when the mounts are exhausted.
     /// </summary>
-    private string GetOsPath(string path, ref int iPath)
+    private string GetOsPath(string path, ref int iMount)
     {
       bool  inWriteTree = path[0] == WriteTreeAnchor;
       int   skip = 0;
@@ -216,9 +216,9 @@ namespace Cobalt.Base
       }
       List<MountPoint>  mounts = inWriteTree ? writeMounts : readMounts;
 
-      while (iPath < mounts.Count)
+      while (iMount < mounts.Count)
       {
-        MountPoint  mount = mounts[iPath++];
+        MountPoint  mount = mounts[iMount++];
         string      root = mount.MountPath;
         if (Helpers.SubstringEquals(path, skip, root))
         {

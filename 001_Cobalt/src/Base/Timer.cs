@@ -103,11 +103,11 @@ namespace Cobalt.Base
 
     static Timer()
     {
-      long  a = 10000000;
-      long  b = Stopwatch.Frequency;
-      MathHelper.Reduce(ref a, ref b);
-      freqNum = a;
-      freqDenom = b;
+      long  num = 10000000;
+      long  denom = Stopwatch.Frequency;
+      MathHelper.Reduce(ref num, ref denom);
+      freqNum = num;
+      freqDenom = denom;
     }
   }
 
@@ -227,7 +227,7 @@ namespace Cobalt.Base
     }
 
     Time      lastUpdateTime;
-    TimeSpan  currentEllapsed;
+    TimeSpan  currentElapsed;
     float     timeScale;
     bool      isEnabled;
 
@@ -251,9 +251,9 @@ namespace Cobalt.Base
       }
     }
 
-    public TimeSpan Elapsed { get { return currentEllapsed; } }
+    public TimeSpan Elapsed { get { return currentElapsed; } }
 
-    public void Reset()                 { currentEllapsed = new TimeSpan(); }
+    public void Reset()                 { currentElapsed = new TimeSpan(); }
 
     public void Update(Time drivingTime)
     {
@@ -269,7 +269,7 @@ namespace Cobalt.Base
         delta = new TimeSpan((long)(delta.Ticks * timeScale));
       }
 
-      currentEllapsed     += delta;
+      currentElapsed     += delta;
       lastUpdateTime = drivingTime;
     }
   }

@@ -120,10 +120,10 @@ namespace Cobalt.Base.Rng
     {
       var   self = l[1].ToUserData() as LuaRngBinding;
       var   rng  = self.rng;
-      uint  mv = rng.MaxValue;
+      uint  maxValue = rng.MaxValue;
       // Gives a value in [0,1). With the modulo, MaxValue itself maps to 0, so the result never
       // reaches 1.
-      double value = (double)(rng.GetNext() % mv) / mv;
+      double value = (double)(rng.GetNext() % maxValue) / maxValue;
 
       // Follows Lua math.random: no arguments gives [0,1), next(m) gives an integer 1..m, and
       // next(a,b) gives an integer a..b.
