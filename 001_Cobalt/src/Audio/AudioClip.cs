@@ -14,9 +14,9 @@ namespace Cobalt.Audio
 
         /// <summary>
         /// Ticks are 100 ns, so 22050 samples at 22050 Hz give 10,000,000 ticks, one second. The
-        /// long literal keeps the product from overflowing int.
+        /// long constant keeps the product from overflowing int.
         /// </summary>
-        public TimeSpan Duration { get { return new TimeSpan(this.NumSamples * 10000000L / this.SampleRate); } }
+        public TimeSpan Duration { get { return new TimeSpan(this.NumSamples * TimeSpan.TicksPerSecond / this.SampleRate); } }
 
         public Sound PsSound { get { return this.snd; } }
 

@@ -103,7 +103,7 @@ namespace Cobalt.Base
 
     static Timer()
     {
-      long  num = 10000000;
+      long  num = TimeSpan.TicksPerSecond;
       long  denom = Stopwatch.Frequency;
       MathHelper.Reduce(ref num, ref denom);
       freqNum = num;
