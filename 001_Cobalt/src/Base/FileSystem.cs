@@ -167,8 +167,7 @@ namespace Cobalt.Base
         }
         try
         {
-          Stream stream = new FileStream(osPath, openMode, access, shareMode);
-          return stream;
+          return new FileStream(osPath, openMode, access, shareMode);
         }
         catch (FileNotFoundException) {
         }

@@ -40,9 +40,7 @@ namespace Cobalt.Base.Rng
       long   ticks = Cobalt.Base.TimeStamp.Now().Ticks;
       // Folds the high 32 bits of the tick count into the low 32 bits so that both halves affect
       // the seed.
-      UInt32 result = (UInt32)(ticks ^ (ticks >> 32));
-
-      return result;
+      return (UInt32)(ticks ^ (ticks >> 32));
     }
   }
 }
