@@ -4,31 +4,31 @@ namespace Cobalt.Base
 {
     public struct TimingAverage
     {
-        private TimeSpan[] v;
+        private TimeSpan[] samples;
         /// <summary>
-        /// A negative i counts the filling phase: -n means empty and -1 means one slot is left.
-        /// From 0 on, i is the next slot to overwrite, which holds the oldest sample.
+        /// A negative cursor counts the filling phase: -n means empty and -1 means one slot is
+        /// left. From 0 on, cursor is the next slot to overwrite, which holds the oldest sample.
         /// </summary>
-        private int        i;
+        private int        cursor;
 
         public TimingAverage(int n)
         {
-            this.v = new TimeSpan[n];
-            this.i = -n;
+            this.samples = new TimeSpan[n];
+            this.cursor = -n;
         }
 
         public void Update(TimeSpan t)
         {
             // A default struct has no array, so the first Update gives it a 60-sample window.
-            if (this.v == null) {
-                this.v = new TimeSpan[60];
-                this.i = -60;
+            if (this.samples == null) {
+                this.samples = new TimeSpan[60];
+                this.cursor = -60;
             }
-            if (this.i < 0) {
-                this.v[this.v.Length + this.i++] = t;
+            if (this.cursor < 0) {
+                this.samples[this.samples.Length + this.cursor++] = t;
             } else {
-                this.v[this.i] = t;
-                this.i = (this.i + 1) % this.v.Length;
+                this.samples[this.cursor] = t;
+                this.cursor = (this.cursor + 1) % this.samples.Length;
             }
         }
 
@@ -40,17 +40,17 @@ namespace Cobalt.Base
 
         public TimeSpan GetValue(out TimeSpan min, out TimeSpan max)
         {
-            if (this.v == null || this.i == -this.v.Length) {
+            if (this.samples == null || this.cursor == -this.samples.Length) {
                 min = max = TimeSpan.Zero;
                 return TimeSpan.Zero;
             }
 
-            // While filling, only the first Length + i slots hold samples, and v[0] is always one
-            // of them.
-            int valid = (this.i < 0) ? (this.v.Length + this.i) : this.v.Length;
-            TimeSpan sum = min = max = this.v[0];
+            // While filling, only the first Length + cursor slots hold samples, and samples[0] is
+            // always one of them.
+            int valid = (this.cursor < 0) ? (this.samples.Length + this.cursor) : this.samples.Length;
+            TimeSpan sum = min = max = this.samples[0];
             for (int j = 1; j < valid; j++) {
-                TimeSpan m = this.v[j];
+                TimeSpan m = this.samples[j];
                 if (m < min) min = m;
                 if (m > max) max = m;
                 sum += m;
