@@ -360,8 +360,8 @@ namespace Cobalt.Data
 
 				// The string runs from the offset up to the next zero byte; the blob must contain
 				// that terminator.
-				Int32 lastNulRead = Array.IndexOf<Byte>(strData, 0, strOffset);
-				String str = Encoding.UTF8.GetString(strData, strOffset, lastNulRead - strOffset);
+				Int32 nulIndex = Array.IndexOf<Byte>(strData, 0, strOffset);
+				String str = Encoding.UTF8.GetString(strData, strOffset, nulIndex - strOffset);
 				strs.Add(str);
 				index = strs.Count - 1;
 				strMap.Add(strOffset, index);
@@ -442,8 +442,8 @@ namespace Cobalt.Data
 			if (strMap.TryGetValue(strOffset, out index))
 				return index;
 
-			Int32 lastNulRead = Array.IndexOf<Byte>(strData, 0, strOffset);
-			String str = Encoding.UTF8.GetString(strData, strOffset, lastNulRead - strOffset);
+			Int32 nulIndex = Array.IndexOf<Byte>(strData, 0, strOffset);
+			String str = Encoding.UTF8.GetString(strData, strOffset, nulIndex - strOffset);
 			strs.Add(str);
 			index = strs.Count - 1;
 			strMap.Add(strOffset, index);
@@ -482,8 +482,8 @@ namespace Cobalt.Data
 			if (strMap.TryGetValue(strOffset, out index))
 				return index;
 
-			Int32 lastNulRead = Array.IndexOf<Byte>(strData, 0, strOffset);
-			LString str = new LString(strData, strOffset, lastNulRead - strOffset);
+			Int32 nulIndex = Array.IndexOf<Byte>(strData, 0, strOffset);
+			LString str = new LString(strData, strOffset, nulIndex - strOffset);
 			strs.Add(str);
 			index = strs.Count - 1;
 			strMap.Add(strOffset, index);
