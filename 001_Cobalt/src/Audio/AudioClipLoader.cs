@@ -79,42 +79,42 @@ namespace Cobalt.Audio
 
             byte[] buf = new byte[chunkSizeRiff + 8];
             var ms = new MemoryStream(buf);
-            var w = new BinaryWriter(ms);
+            var writer = new BinaryWriter(ms);
             
-            w.Write(FourCC_Riff);
-            w.Write(chunkSizeRiff);
-            w.Write(FourCC_Wave);
+            writer.Write(FourCC_Riff);
+            writer.Write(chunkSizeRiff);
+            writer.Write(FourCC_Wave);
 
-            w.Write(FourCC_Fmt);
-            w.Write(chunkSizeFmt);
+            writer.Write(FourCC_Fmt);
+            writer.Write(chunkSizeFmt);
 
-            w.Write(clip.Format == AudioClipFormat.Adpcm ? (ushort)0x0002 : (ushort)0x0001);
-            w.Write((ushort)channelCount);
-            w.Write((uint)clip.SampleRate);
-            w.Write(byteRate);
-            w.Write(blockAlign);
-            w.Write(bitsPerSample);
+            writer.Write(clip.Format == AudioClipFormat.Adpcm ? (ushort)0x0002 : (ushort)0x0001);
+            writer.Write((ushort)channelCount);
+            writer.Write((uint)clip.SampleRate);
+            writer.Write(byteRate);
+            writer.Write(blockAlign);
+            writer.Write(bitsPerSample);
             if (clip.Format == AudioClipFormat.Adpcm) {
-                w.Write((ushort)(4 + 2 * extraData.Length));
+                writer.Write((ushort)(4 + 2 * extraData.Length));
                 // This holds for mono only: a blockAlign of 256 gives 500 samples per block.
-                w.Write((ushort)((blockAlign * 2 / channelCount - 12)));
-                w.Write((ushort)(extraData.Length / 2));
+                writer.Write((ushort)((blockAlign * 2 / channelCount - 12)));
+                writer.Write((ushort)(extraData.Length / 2));
                 for (int i = 0; i < extraData.Length; i++) {
-                    w.Write(extraData[i]);
+                    writer.Write(extraData[i]);
                 }
             }
 
             if (chunkSizeFmt % 2 != 0) {
-                w.Write((byte)0);
+                writer.Write((byte)0);
             }
 
-            w.Write(FourCC_Data);
-            w.Write(chunkSizeData);
-            w.Flush();
+            writer.Write(FourCC_Data);
+            writer.Write(chunkSizeData);
+            writer.Flush();
             
             // Sample bytes are read straight into the buffer after the data header. Read may
             // return less than asked, and 0 means the stream ended early.
-            int start = (int)w.BaseStream.Position;
+            int start = (int)writer.BaseStream.Position;
             long got = 0;
             while (got < chunkSizeData) {
                 int thisGot = data.Read(buf, (int)(start + got), (int)chunkSizeData - (int)got);
@@ -125,12 +125,12 @@ namespace Cobalt.Audio
             }
             // The writer did not produce those bytes, so its position is moved past them before
             // the pad byte is written.
-            w.BaseStream.Seek(chunkSizeData, SeekOrigin.Current);
+            writer.BaseStream.Seek(chunkSizeData, SeekOrigin.Current);
 
             if (chunkSizeData % 2 != 0) {
-                w.Write((byte)0);
+                writer.Write((byte)0);
             }
-            w.Flush();
+            writer.Flush();
 
             clip.snd = new Sound(buf);
         }

@@ -99,8 +99,8 @@ namespace Cobalt.Base
     {
       for (int i = 0; i < 8; ++i)
       {
-        uint c = (part >> (28 - (i * 4))) & 0xf;
-        dst[index + i] = HexTable[(int)c];
+        uint nibble = (part >> (28 - (i * 4))) & 0xf;
+        dst[index + i] = HexTable[(int)nibble];
       }
     }
 

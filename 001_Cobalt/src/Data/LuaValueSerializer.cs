@@ -18,11 +18,11 @@ namespace Cobalt.Data
 
 			for (int i = 1; i <= objTable.Count; i++)
 			{
-				var v = objTable[i];
-				switch (v.ValueType)
+				var entry = objTable[i];
+				switch (entry.ValueType)
 				{
 					case LValueType.String:
-						var ls = (LString)v;
+						var ls = (LString)entry;
 
 						byte[] buf;
 						int stringOffs, stringLen;
@@ -66,10 +66,10 @@ namespace Cobalt.Data
 					break;
 
 				case LValueType.Number:
-					var d = (double)val;
-					if (d == 0)
+					var number = (double)val;
+					if (number == 0)
 						writer.Write((byte)TypeTag.Zero);
-					else if (d == 1)
+					else if (number == 1)
 						writer.Write((byte)TypeTag.One);
 					else
 					{
