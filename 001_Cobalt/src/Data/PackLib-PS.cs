@@ -138,7 +138,7 @@ namespace Cobalt.Data {
       }
 
       // Bureaucrat data
-      private ResourceLoader[] loaders = new ResourceLoader[0x0f];
+      private ResourceLoader[] loaders = new ResourceLoader[(int)ResourceClass.NumResourceClasses];
 
       // Input pack data
       private AsyncReadStream readStream;
@@ -420,10 +420,10 @@ namespace Cobalt.Data {
           byte[] buffer, int index, int count) {
          var stm = decodeStream ?? packData;
          while (count > 0) {
-            int refilled = stm.Read(buffer, index, count);
-            if (refilled == 0) break;
-            index += refilled;
-            count -= refilled;
+            int bytesRead = stm.Read(buffer, index, count);
+            if (bytesRead == 0) break;
+            index += bytesRead;
+            count -= bytesRead;
          }
          if (count != 0) throw new EndOfStreamException();
       }
@@ -488,13 +488,13 @@ namespace Cobalt.Data {
             if (position == length || baseStm == null) return;
 
             // Read out the rest of the resource data
-            var reader = Loader.loadBuffer;
-            int oldLim = length - position;
-            while (oldLim > 0) {
+            var skipBuffer = Loader.loadBuffer;
+            int remaining = length - position;
+            while (remaining > 0) {
                int thisRead = baseStm.Read(
-                   reader, 0, Math.Min(oldLim, reader.Length));
+                   skipBuffer, 0, Math.Min(remaining, skipBuffer.Length));
                if (thisRead == 0) throw new EndOfStreamException();
-               oldLim -= thisRead;
+               remaining -= thisRead;
             }
          }
 
@@ -518,12 +518,12 @@ namespace Cobalt.Data {
                Array.Copy(this.buffer, bufferOffset + position, buffer, offset, count);
                position += count;
             } else {
-               int d = 0, r;
-               while (d < count) {
-                  r = baseStream.Read(buffer, offset + d, count - d);
-                  if (r == 0) throw new EndOfStreamException();
-                  position += r;
-                  d += r;
+               int done = 0, read;
+               while (done < count) {
+                  read = baseStream.Read(buffer, offset + done, count - done);
+                  if (read == 0) throw new EndOfStreamException();
+                  position += read;
+                  done += read;
                }
             }
 
@@ -545,13 +545,13 @@ namespace Cobalt.Data {
             throw new NotSupportedException();
          }
 
-         public override long Length { get { return (long)length; } }
+         public override long Length { get { return length; } }
          public override void SetLength(long value) {
             throw new NotSupportedException();
          }
 
          public override long Position {
-            get { return (long)position; }
+            get { return position; }
             set { throw new NotSupportedException(); }
          }
          public override long Seek(long offset, SeekOrigin origin) {
@@ -594,10 +594,10 @@ namespace Cobalt.Data {
 
          public int ReadInt32() {
             LoadParseBuffer(4);
-            return (int)parseBuffer[0] |
-                (int)parseBuffer[1] << 8 |
-                (int)parseBuffer[2] << 16 |
-                (int)parseBuffer[3] << 24;
+            return parseBuffer[0] |
+                parseBuffer[1] << 8 |
+                parseBuffer[2] << 16 |
+                parseBuffer[3] << 24;
          }
 
          public void Read(

@@ -65,7 +65,7 @@ namespace Cobalt.Data
 			/// </summary>
 			public PropertyType PropertyType
 			{
-				get { return (PropertyType)(uint)(NameAndType >> 24); }
+				get { return (PropertyType)(NameAndType >> 24); }
 			}
 		}
 
@@ -100,12 +100,12 @@ namespace Cobalt.Data
 
 		IEnumerator<PropertySet> IEnumerable<PropertySet>.GetEnumerator()
 		{
-			return (IEnumerator<PropertySet>)new Enumerator(this);
+			return new Enumerator(this);
 		}
 
 		IEnumerator IEnumerable.GetEnumerator()
 		{
-			return (IEnumerator)new Enumerator(this);
+			return new Enumerator(this);
 		}
 
 		/// <summary>
@@ -139,7 +139,7 @@ namespace Cobalt.Data
 
 			object IEnumerator.Current
 			{
-				get { return (object)Current; }
+				get { return Current; }
 			}
 
 			void IDisposable.Dispose()
@@ -249,7 +249,7 @@ namespace Cobalt.Data
 				throw new InvalidCastException();
 
 			// Empty string..
-			if (rec.Data == uint.MaxValue)
+			if (rec.Data == PropertySets.EmptyStringData)
 				return String.Empty;
 
 			return owner.strings[rec.Data];
@@ -360,8 +360,8 @@ namespace Cobalt.Data
 
 				// The string runs from the offset up to the next zero byte; the blob must contain
 				// that terminator.
-				Int32 lastNulRead = Array.IndexOf<Byte>(strData, 0, strOffset);
-				String str = Encoding.UTF8.GetString(strData, strOffset, lastNulRead - strOffset);
+				Int32 nulIndex = Array.IndexOf<Byte>(strData, 0, strOffset);
+				String str = Encoding.UTF8.GetString(strData, strOffset, nulIndex - strOffset);
 				strs.Add(str);
 				index = strs.Count - 1;
 				strMap.Add(strOffset, index);
@@ -442,8 +442,8 @@ namespace Cobalt.Data
 			if (strMap.TryGetValue(strOffset, out index))
 				return index;
 
-			Int32 lastNulRead = Array.IndexOf<Byte>(strData, 0, strOffset);
-			String str = Encoding.UTF8.GetString(strData, strOffset, lastNulRead - strOffset);
+			Int32 nulIndex = Array.IndexOf<Byte>(strData, 0, strOffset);
+			String str = Encoding.UTF8.GetString(strData, strOffset, nulIndex - strOffset);
 			strs.Add(str);
 			index = strs.Count - 1;
 			strMap.Add(strOffset, index);
@@ -482,8 +482,8 @@ namespace Cobalt.Data
 			if (strMap.TryGetValue(strOffset, out index))
 				return index;
 
-			Int32 lastNulRead = Array.IndexOf<Byte>(strData, 0, strOffset);
-			LString str = new LString(strData, strOffset, lastNulRead - strOffset);
+			Int32 nulIndex = Array.IndexOf<Byte>(strData, 0, strOffset);
+			LString str = new LString(strData, strOffset, nulIndex - strOffset);
 			strs.Add(str);
 			index = strs.Count - 1;
 			strMap.Add(strOffset, index);
