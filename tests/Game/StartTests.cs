@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PopBugs.Tests
 {
-    /// <summary>The game as the README starts it: /Application links to 002_PopBugs, input on stdin.</summary>
+    /// <summary>The game as the README starts it: /Application links to PopBugs, input on stdin.</summary>
     public class StartTests
     {
         static string Run(string input, out int exitCode, string screenSize = null)
