@@ -359,9 +359,9 @@ namespace Cobalt.UI
 			{
 				// ui props
 				{ Key_Context, new Value(this) },
-				{ ScriptHelpers.Name_Now, (Callable) new UserCallback(Script_Now) },
-				{ ScriptHelpers.Name_Focus, (Callable) new UserCallback(Script_Focus) },
-				{ ScriptHelpers.Name_TranslateCoord, (Callable) new UserCallback(Script_TranslateCoord) },
+				{ ScriptHelpers.Name_Now, new UserCallback(Script_Now) },
+				{ ScriptHelpers.Name_Focus, new UserCallback(Script_Focus) },
+				{ ScriptHelpers.Name_TranslateCoord, new UserCallback(Script_TranslateCoord) },
 
 				// constants
 				{ ScriptHelpers.Name_Blend, (int) BlendMode.Alpha },
@@ -396,28 +396,28 @@ namespace Cobalt.UI
 				} },
 
 				// ui.functions
-				{ ScriptHelpers.Name_ExtendType, (Callable) new UserCallback(Script_ExtendType) },
-				{ ScriptHelpers.Name_Group, (Callable) new UserCallback(Script_GroupCtor) },
-				{ ScriptHelpers.Name_Menu, (Callable) new UserCallback(Script_MenuCtor) },
-				{ ScriptHelpers.Name_Rectangle, (Callable) new UserCallback(Script_RectangleCtor) },
-				{ ScriptHelpers.Name_Image, (Callable) new UserCallback(Script_ImageCtor) },
-				{ ScriptHelpers.Name_Image2, (Callable) new UserCallback(Script_Image2Ctor) },
-				{ ScriptHelpers.Name_FlipBook, (Callable) new UserCallback(Script_FlipBookCtor) },
-				{ ScriptHelpers.Name_SkelAnim, (Callable) new UserCallback(Script_SkeletonCtor) },
-				{ ScriptHelpers.Name_SkelMultiAnim, (Callable) new UserCallback(Script_MultiSkelAnimCtor) },
-				{ ScriptHelpers.Name_Text, (Callable) new UserCallback(Script_TextCtor) },
-				{ ScriptHelpers.Name_Button, (Callable) new UserCallback(Script_ButtonCtor) },
-				{ ScriptHelpers.Name_DragGroup, (Callable) new UserCallback(Script_DragGroupCtor) },
-				{ ScriptHelpers.Name_ClipGroup, (Callable) new UserCallback(Script_ClipGroupCtor) },
+				{ ScriptHelpers.Name_ExtendType, new UserCallback(Script_ExtendType) },
+				{ ScriptHelpers.Name_Group, new UserCallback(Script_GroupCtor) },
+				{ ScriptHelpers.Name_Menu, new UserCallback(Script_MenuCtor) },
+				{ ScriptHelpers.Name_Rectangle, new UserCallback(Script_RectangleCtor) },
+				{ ScriptHelpers.Name_Image, new UserCallback(Script_ImageCtor) },
+				{ ScriptHelpers.Name_Image2, new UserCallback(Script_Image2Ctor) },
+				{ ScriptHelpers.Name_FlipBook, new UserCallback(Script_FlipBookCtor) },
+				{ ScriptHelpers.Name_SkelAnim, new UserCallback(Script_SkeletonCtor) },
+				{ ScriptHelpers.Name_SkelMultiAnim, new UserCallback(Script_MultiSkelAnimCtor) },
+				{ ScriptHelpers.Name_Text, new UserCallback(Script_TextCtor) },
+				{ ScriptHelpers.Name_Button, new UserCallback(Script_ButtonCtor) },
+				{ ScriptHelpers.Name_DragGroup, new UserCallback(Script_DragGroupCtor) },
+				{ ScriptHelpers.Name_ClipGroup, new UserCallback(Script_ClipGroupCtor) },
 
-				{ ScriptHelpers.Name_PlaySound, (Callable) new UserCallback(Script_PlaySound) },
-				{ ScriptHelpers.Name_SoundPlayer, (Callable) new UserCallback(Script_SoundPlayerCtor) },
+				{ ScriptHelpers.Name_PlaySound, new UserCallback(Script_PlaySound) },
+				{ ScriptHelpers.Name_SoundPlayer, new UserCallback(Script_SoundPlayerCtor) },
 
-				{ ScriptHelpers.Name_LoadMenu, (Callable) new UserCallback(Script_LoadMenu) },
-				{ ScriptHelpers.Name_LoadMenuFromFile, (Callable) new UserCallback(Script_LoadMenuFromFile) },
+				{ ScriptHelpers.Name_LoadMenu, new UserCallback(Script_LoadMenu) },
+				{ ScriptHelpers.Name_LoadMenuFromFile, new UserCallback(Script_LoadMenuFromFile) },
 
-				{ ScriptHelpers.Name_HoldRef, (Callable) new UserCallback(Script_HoldRef) },
-				{ ScriptHelpers.Name_DropRef, (Callable) new UserCallback(Script_DropRef) }
+				{ ScriptHelpers.Name_HoldRef, new UserCallback(Script_HoldRef) },
+				{ ScriptHelpers.Name_DropRef, new UserCallback(Script_DropRef) }
 			};
 
 			this.scriptGlobals[ScriptHelpers.Name_UI] = this.uiTable;
@@ -1754,10 +1754,10 @@ namespace Cobalt.UI
 			{
 				return new Table
 				{
-					{ ScriptHelpers.Name_Release, (Callable) new UserCallback(Script_Release) },
-					{ ScriptHelpers.Name_Volume, (Callable) new UserCallback(Script_Volume) },
-					{ ScriptHelpers.Name_Play, (Callable) new UserCallback(Script_Play) },
-					{ ScriptHelpers.Name_Stop, (Callable) new UserCallback(Script_Stop) }
+					{ ScriptHelpers.Name_Release, new UserCallback(Script_Release) },
+					{ ScriptHelpers.Name_Volume, new UserCallback(Script_Volume) },
+					{ ScriptHelpers.Name_Play, new UserCallback(Script_Play) },
+					{ ScriptHelpers.Name_Stop, new UserCallback(Script_Stop) }
 				};
 			}
 
